@@ -1,0 +1,677 @@
+using mshtml;
+using Speech;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+
+namespace Taldanor
+{
+	/// <summary>
+	/// Groups recognized words into chapters of paragraphs by the silence gap before each word;
+	/// chapters, paragraphs and words keep their input order.
+	/// </summary>
+	class Sentence
+	{
+		private Word[][][] chapters;
+
+		public int ChapterLength
+		{
+			get
+			{
+				return this.chapters.Length;
+			}
+		}
+
+		public string[] Summaries
+		{
+			get
+			{
+				string[] result = new string[this.chapters.Length];
+				for (int i = 0; i < this.chapters.Length; i++)
+				{
+					List<Word> list = new List<Word>();
+					Word[][] array = this.chapters[i];
+					for (int j = 0; j < array.Length; j++)
+					{
+						Word[] collection = array[j];
+						list.AddRange(collection);
+					}
+					string[] keyNouns = Sentence.GetKeyNouns(list.ToArray());
+					// At most the five most frequent nouns form a chapter title; a chapter without
+					// nouns gets an empty string.
+					result[i] = string.Join(",", keyNouns, 0, Math.Min(5, keyNouns.Length));
+				}
+				return result;
+			}
+		}
+
+		public TimeSpan[] Offsets
+		{
+			get
+			{
+				TimeSpan[] result = new TimeSpan[this.chapters.Length];
+				for (int i = 0; i < this.chapters.Length; i++)
+				{
+					// Every chapter holds at least one paragraph with at least one word, because
+					// the constructor opens a paragraph whenever it opens a chapter.
+					result[i] = TimeSpan.FromSeconds(this.chapters[i][0][0].Offset);
+				}
+				return result;
+			}
+		}
+
+		public Sentence(Word[] words)
+		{
+			if (words.Length == 0)
+			{
+				this.chapters = new Word[0][][];
+				return;
+			}
+			// Three gap thresholds in ascending order; index 1 starts a paragraph and index 2
+			// starts a chapter.
+			double[] paragraphBoundary = Sentence.GetParagraphBoundary(words);
+			double num = paragraphBoundary[2];
+			double num2 = paragraphBoundary[1];
+			Collection<Collection<Collection<Word>>> collection = new Collection<Collection<Collection<Word>>>();
+			Collection<Collection<Word>> collection2 = null;
+			Collection<Word> collection3 = null;
+			// Starting at double.MinValue makes the first gap huge, so the first word always opens
+			// a chapter and a paragraph and the collections below are never null when used.
+			double num3 = double.MinValue;
+			foreach (Word word in words)
+			{
+				double num4 = word.Offset - num3;
+				if (num <= num4)
+				{
+					collection2 = new Collection<Collection<Word>>();
+					collection.Add(collection2);
+				}
+
+				if (num2 <= num4)
+				{
+					collection3 = new Collection<Word>();
+					collection2.Add(collection3);
+				}
+				collection3.Add(word);
+				num3 = word.Offset;
+				// Postpositions and symbols do not extend the end time, so the gap after them is
+				// measured from their start rather than their end.
+				if (word.Category != Category.Postposition && word.Category != Category.Symbol)
+				{
+					num3 += word.Span;
+				}
+			}
+			this.chapters = (from a in collection
+							 select (from b in a
+									 select b.ToArray()).ToArray()).ToArray();
+		}
+
+		public Word[][] GetParagraphs(int index)
+		{
+			return this.chapters[index];
+		}
+
+		/// <summary>
+		/// Clusters the gaps between words into three groups and returns the smallest gap of each
+		/// group, sorted; a gap at or above a returned value belongs to that group or a larger one.
+		/// </summary>
+		private static double[] GetParagraphBoundary(Word[] words)
+		{
+			double[] array = new double[words.Length];
+			double num = 0.0;
+			for (int i = 0; i < array.Length; i++)
+			{
+				// The first gap is measured from time zero, so it equals the first word's offset.
+				array[i] = words[i].Offset - num;
+				num = words[i].Offset;
+				if (words[i].Category != Category.Postposition && words[i].Category != Category.Symbol)
+				{
+					num += words[i].Span;
+				}
+			}
+			double[] array2 = new double[3];
+			KMeans kMeans = new KMeans(array);
+			if (kMeans.Classify(3) == null)
+				return new double[] { 0.0, 0.5, 1.0 };
+			for (int j = 0; j < 3; j++)
+			{
+				double[][] clusteredData = kMeans.GetClusteredData(j);
+				double num2 = double.MaxValue;
+				double[][] array3 = clusteredData;
+				for (int k = 0; k < array3.Length; k++)
+				{
+					double num3 = array3[k][0];
+					if (num3 < num2)
+					{
+						num2 = num3;
+					}
+				}
+				array2[j] = num2;
+			}
+			Array.Sort<double>(array2);
+			return array2;
+		}
+
+		/// <summary>
+		/// Returns the indices of words whose text contains the keyword, in order; a null word list
+		/// or an empty keyword returns an empty array.
+		/// </summary>
+		public static int[] Find(Word[] words, string keyword)
+		{
+			Collection<int> collection = new Collection<int>();
+			if (words != null && keyword != string.Empty)
+			{
+				for (int i = 0; i < words.Length; i++)
+				{
+					if (words[i].Text.Contains(keyword))
+					{
+						collection.Add(i);
+					}
+				}
+			}
+			return collection.ToArray();
+		}
+
+		/// <summary>
+		/// Counts each distinct noun text and returns them from most to least frequent; a null word
+		/// list returns null.
+		/// </summary>
+		public static string[] GetKeyNouns(Word[] words)
+		{
+			if (words == null)
+				return null;
+			List<List<string>> list = new List<List<string>>();
+			Word[] array = words;
+			for (int i = 0; i < array.Length; i++)
+			{
+				Word word = array[i];
+				if (word.Category == Speech.Category.Noun)
+				{
+					string noun = word.Text;
+					List<string> list2 = list.Find((List<string> x) => x[0] == noun);
+					if (list2 != null)
+					{
+						list2.Add(noun);
+					}
+					else
+					{
+						list.Add(new List<string>
+						{
+							noun
+						});
+					}
+				}
+			}
+			// The comparison returns y.Count - x.Count, so larger groups sort first.
+			list.Sort((List<string> x, List<string> y) => y.Count - x.Count);
+			return (from a in list
+					select a[0]).ToArray<string>();
+		}
+	}
+	class SentenceControl : WebBrowser, IMessageFilter
+	{
+		private Word[] words;
+
+		private int? highlightedWord;
+
+		private bool autoScrollingEnabled = true;
+
+		private bool scrolledProgrammatically;
+
+		public event EventHandler<TimeEventArgs> Seek;
+
+		public event EventHandler<KeywordEventArgs> WordSelected;
+
+		public SentenceControl()
+		{
+			base.AllowNavigation = false;
+			base.IsWebBrowserContextMenuEnabled = false;
+			base.WebBrowserShortcutsEnabled = true;
+			base.ScriptErrorsSuppressed = true;
+			try
+			{
+				base.AllowWebBrowserDrop = false;
+			}
+			catch (COMException)
+			{
+			}
+			// The message filter is application wide, so Dispose must remove it or the application
+			// keeps a reference to this control.
+			Application.AddMessageFilter(this);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			Application.RemoveMessageFilter(this);
+			base.Dispose(disposing);
+		}
+
+		public void InitDocument()
+		{
+			WebBrowserDocumentCompletedEventHandler handler = null;
+			// The stylesheet can only be added after about:blank has finished loading, so the
+			// handler is removed on its first run and applies the CSS once.
+			handler = async delegate (object a, WebBrowserDocumentCompletedEventArgs b)
+			{
+				base.DocumentCompleted -= handler;
+				if (File.Exists("document.css"))
+				{
+					IHTMLDocument2 hTMLDocument = (IHTMLDocument2)base.Document.DomDocument;
+					IHTMLStyleSheet stylesheet = hTMLDocument.createStyleSheet("", -1);
+					using (StreamReader streamReader = new StreamReader("document.css"))
+					{
+						string text = await streamReader.ReadToEndAsync();
+						stylesheet.cssText = text;
+					}
+				}
+			};
+			base.DocumentCompleted += handler;
+			base.Navigate("about:blank");
+		}
+
+		public bool PreFilterMessage(ref Message m)
+		{
+			// 256 is WM_KEYDOWN. Returning true swallows Ctrl+L, Ctrl+N and Ctrl+O before the
+			// browser sees them, while other shortcuts remain enabled.
+			if (m.Msg == 256)
+			{
+				switch (Control.ModifierKeys | (Keys)(m.WParam.ToInt32() & 65535))
+				{
+					case Keys.Control | Keys.L:
+					case Keys.Control | Keys.N:
+					case Keys.Control | Keys.O:
+						return true;
+				}
+			}
+			return false;
+		}
+
+		public void ClearDocument()
+		{
+			this.words = null;
+			base.Document.Body.InnerHtml = null;
+		}
+
+		/// <summary>
+		/// A null word list shows the processing notice; otherwise the page is rebuilt and
+		/// highlighting and auto-scroll state are reset.
+		/// </summary>
+		public void UpdateDocument(Word[] words)
+		{
+			this.words = words;
+			this.autoScrollingEnabled = true;
+			this.highlightedWord = null;
+			HtmlElement body = base.Document.Body;
+			if (this.words == null)
+			{
+				Bitmap throbber = Properties.Resources.throbber;
+				ImageConverter imageConverter = new ImageConverter();
+				string text = Convert.ToBase64String((byte[])imageConverter.ConvertTo(throbber, typeof(byte[])));
+				body.InnerHtml = string.Format("<p><img src=\"data:image/gif;base64,{0}\" />Under processing. Please wait.</p>", text);
+				return;
+			}
+			Sentence sentence = new Sentence(this.words);
+			TimeSpan[] offsets = sentence.Offsets;
+			string[] summaries = sentence.Summaries;
+			body.InnerHtml = SentenceControl.CreateTableOfContents(offsets, summaries) + SentenceControl.CreateContent(sentence, summaries);
+			// Handlers must be attached after InnerHtml is set, because replacing the body
+			// discards the old elements.
+			this.AttachEvent();
+		}
+
+		private static string CreateTableOfContents(TimeSpan[] offsets, string[] summaries)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("<div id=\"toc\"><div class=\"hed\">Contents</div>");
+			stringBuilder.Append("<ol>");
+			for (int i = 0; i < summaries.Length; i++)
+			{
+				string text = offsets[i].ToString("%h\\:mm\\:ss");
+				stringBuilder.AppendFormat("<li><a href=\"#c{0}\"><span class=\"tim\">{1}</span> {2}</a></li>", i, text, summaries[i]);
+			}
+			stringBuilder.Append("</ol>");
+			stringBuilder.Append("</div>");
+			return stringBuilder.ToString();
+		}
+
+		/// <summary>
+		/// Each word becomes one anchor in chapter and paragraph order, so the nth anchor under
+		/// #con matches words[n]; the click, keyword and playback highlighting all rely on this.
+		/// </summary>
+		private static string CreateContent(Sentence sentence, string[] summaries)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("<div id=\"con\">");
+			for (int i = 0; i < sentence.ChapterLength; i++)
+			{
+				stringBuilder.AppendFormat("<h2 id=\"c{0}\">{1}. {2}</h2>", i, i + 1, summaries[i]);
+				Word[][] paragraphs = sentence.GetParagraphs(i);
+				for (int j = 0; j < paragraphs.Length; j++)
+				{
+					Word[] array = paragraphs[j];
+					stringBuilder.Append("<p>");
+					Word[] array2 = array;
+					for (int k = 0; k < array2.Length; k++)
+					{
+						Word word = array2[k];
+						string fontStyle = SentenceControl.GetFontStyle(word);
+						stringBuilder.AppendFormat("<a{0}>{1}</a>", fontStyle, word);
+					}
+					stringBuilder.Append("</p>");
+				}
+			}
+			stringBuilder.Append("</div>");
+			return stringBuilder.ToString();
+		}
+
+		/// <summary>
+		/// Volume below 0.06 maps to s2, below 0.07 to s1, at least 0.09 to b2 and at least 0.08 to
+		/// b1; values from 0.07 to 0.08 get no size class.
+		/// </summary>
+		private static string GetFontStyle(Word word)
+		{
+			string text = string.Empty;
+			double[] array = new double[]
+			{
+				0.06,
+				0.07,
+				0.08,
+				0.09
+			};
+			string[] array2 = new string[]
+			{
+				"s2",
+				"s1",
+				"b1",
+				"b2"
+			};
+			if (word.Volume < array[0])
+			{
+				text = array2[0];
+			}
+			else
+			{
+				if (word.Volume < array[1])
+				{
+					text = array2[1];
+				}
+				else if (array[3] <= word.Volume)
+				{
+					text = array2[3];
+				}
+				else if (array[2] <= word.Volume)
+				{
+					text = array2[2];
+				}
+			}
+			if (word.Confidence < -27.5)
+			{
+				text += " u";
+			}
+			string text2 = string.Empty;
+			if (text != string.Empty)
+			{
+				text2 = string.Format(" class=\"{0}\"", text);
+			}
+			// A mean F0 of 0 leaves the text uncolored; other values are mapped over 100 to 300
+			// onto the hot-to-cold scale.
+			if (word.F0Mean != 0.0)
+			{
+				Color hotToColdColor = SentenceControl.GetHotToColdColor(word.F0Mean, 100.0, 300.0);
+				// ToArgb has an 0xFF alpha byte, so the hex string always has 8 digits; dropping
+				// the first two leaves RRGGBB.
+				string text3 = Convert.ToString(hotToColdColor.ToArgb(), 16).Remove(0, 2);
+				text2 += string.Format(" style=\"color:#{0}\"", text3);
+			}
+			return text2;
+		}
+
+		private void AttachEvent()
+		{
+			HtmlElement elementById = base.Document.GetElementById("con");
+			HtmlElementCollection wordAnchors = elementById.GetElementsByTagName("A");
+			foreach (HtmlElement htmlElement in wordAnchors)
+			{
+				htmlElement.Click += delegate (object sender, HtmlElementEventArgs e)
+				{
+					for (int i = 0; i < wordAnchors.Count; i++)
+					{
+						if (object.Equals(wordAnchors[i], sender))
+						{
+							Word word = this.words[i];
+							TimeSpan sender2 = TimeSpan.FromSeconds(word.Offset);
+							if (this.Seek != null)
+							{
+								this.Seek(this, new TimeEventArgs(sender2));
+							}
+							if (this.WordSelected != null)
+							{
+								this.WordSelected(this, new KeywordEventArgs(word.Text));
+							}
+							break;
+						}
+					}
+				};
+			}
+			HtmlElement elementById2 = base.Document.GetElementById("toc");
+			HtmlElementCollection htmlElementCollection = elementById2.GetElementsByTagName("A");
+			foreach (HtmlElement htmlElement2 in htmlElementCollection)
+			{
+				htmlElement2.Click += delegate (object sender, HtmlElementEventArgs e)
+				{
+					string attribute = ((HtmlElement)sender).GetAttribute("href");
+					string value = attribute.Remove(0, attribute.IndexOf('#') + 1);
+					HtmlElement elementById3 = base.Document.GetElementById(value);
+					// The flag makes the next onscroll event skip clearing auto-scroll, so a jump
+					// from the contents list does not count as a user scroll.
+					this.scrolledProgrammatically = true;
+					elementById3.Parent.ScrollTop = elementById3.OffsetRectangle.Y;
+					this.autoScrollingEnabled = true;
+					// The sibling after the chapter heading is its first paragraph, so its first
+					// child is the chapter's first word, and playback seeks there.
+					HtmlElement htmlElement4 = elementById3.NextSibling.FirstChild;
+					for (int i = 0; i < wordAnchors.Count; i++)
+					{
+						if (object.Equals(wordAnchors[i], htmlElement4))
+						{
+							TimeSpan sender2 = TimeSpan.FromSeconds(this.words[i].Offset);
+							if (this.Seek != null)
+							{
+								this.Seek(this, new TimeEventArgs(sender2));
+							}
+							break;
+						}
+					}
+				};
+			}
+			elementById.AttachEventHandler("onscroll", delegate (object a, EventArgs b)
+			{
+				if (this.scrolledProgrammatically)
+				{
+					this.scrolledProgrammatically = false;
+					return;
+				}
+				this.autoScrollingEnabled = false;
+			});
+		}
+
+		public void HighlightKeyword(string keyword)
+		{
+			if (this.words == null)
+			{
+				return;
+			}
+			int[] array = Sentence.Find(this.words, keyword);
+			if (array.Length == 0)
+			{
+				return;
+			}
+			HtmlElementCollection elementsByTagName = base.Document.GetElementById("con").GetElementsByTagName("A");
+			foreach (HtmlElement htmlElement in elementsByTagName)
+			{
+				string attribute = htmlElement.GetAttribute("className");
+				// Matches are marked with the " mat" class; old marks are removed before the new
+				// keyword is applied.
+				if (attribute.Contains(" mat"))
+				{
+					htmlElement.SetAttribute("className", attribute.Replace(" mat", ""));
+				}
+			}
+			int[] array2 = array;
+			for (int j = 0; j < array2.Length; j++)
+			{
+				int index = array2[j];
+				HtmlElement htmlElement2 = elementsByTagName[index];
+				string attribute2 = htmlElement2.GetAttribute("className");
+				htmlElement2.SetAttribute("className", attribute2 + " mat");
+			}
+		}
+
+		/// <summary>
+		/// Scans backward for the last word starting at or before the position; returns null if the
+		/// position falls in a gap after that word or before the first word.
+		/// </summary>
+		private int? GetWordIndex(double position)
+		{
+			int num = -1;
+			if (this.words != null)
+			{
+				num = this.words.Length - 1;
+				while (0 <= num)
+				{
+					Word word = this.words[num];
+					if (word.Offset <= position)
+					{
+						if (position <= word.Offset + word.Span)
+						{
+							return new int?(num);
+						}
+						num = -1;
+						break;
+					}
+					else
+					{
+						num--;
+					}
+				}
+			}
+			if (num != -1)
+			{
+				return new int?(num);
+			}
+			return null;
+		}
+
+		public void HighlightWord(TimeSpan position)
+		{
+			if (this.IsDisposed)
+			{
+				return;
+			}
+			if (this.InvokeRequired)
+			{
+				try
+				{
+					this.Invoke(new MethodInvoker(delegate
+					{
+						this.HighlightWord(position);
+					}));
+				}
+				catch (ObjectDisposedException)
+				{
+				}
+				return;
+			}
+			int? wordIndex = this.GetWordIndex(position.TotalSeconds);
+			int? num = wordIndex;
+			int? num2 = this.highlightedWord;
+			// Does nothing when the index has not changed, including staying null, so DOM updates
+			// happen only on word transitions.
+			if (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue)
+			{
+				return;
+			}
+			HtmlElement elementById = base.Document.GetElementById("con");
+			if (elementById == null)
+			{
+				return;
+			}
+			HtmlElementCollection elementsByTagName = elementById.GetElementsByTagName("A");
+			if (wordIndex.HasValue)
+			{
+				HtmlElement htmlElement = elementsByTagName[wordIndex.Value];
+				string attribute = htmlElement.GetAttribute("className");
+				htmlElement.SetAttribute("className", attribute + " act");
+				if (this.autoScrollingEnabled)
+				{
+					HtmlElement offsetParent = htmlElement.OffsetParent;
+					this.scrolledProgrammatically = true;
+					// Scrolls the container so the word's paragraph sits a quarter of the view
+					// height below its top.
+					offsetParent.ScrollTop = htmlElement.Parent.OffsetRectangle.Top - (int)((double)offsetParent.OffsetRectangle.Height * 0.25);
+				}
+			}
+			if (this.highlightedWord.HasValue)
+			{
+				HtmlElement htmlElement2 = elementsByTagName[this.highlightedWord.Value];
+				string attribute2 = htmlElement2.GetAttribute("className");
+				htmlElement2.SetAttribute("className", attribute2.Replace(" act", ""));
+			}
+			this.highlightedWord = wordIndex;
+		}
+
+		/// <summary>
+		/// Clamps v to the given range and maps it from blue through cyan, green and yellow to red.
+		/// With the range 100 to 300, an input of 150 gives 0,255,255 and 250 gives 255,255,0.
+		/// </summary>
+		public static Color GetHotToColdColor(double v, double vmin, double vmax)
+		{
+			if (v < vmin)
+			{
+				v = vmin;
+			}
+			if (v > vmax)
+			{
+				v = vmax;
+			}
+			double num = vmax - vmin;
+			double num2 = 0.0;
+			double num3 = 0.0;
+			double num4 = 0.0;
+			if (v < vmin + 0.25 * num)
+			{
+				num3 = 4.0 * (v - vmin) / num;
+				num4 = 1.0;
+			}
+			else
+			{
+				if (v < vmin + 0.5 * num)
+				{
+					num3 = 1.0;
+					num4 = 1.0 + 4.0 * (vmin + 0.25 * num - v) / num;
+				}
+				else
+				{
+					if (v < vmin + 0.75 * num)
+					{
+						num2 = 4.0 * (v - vmin - 0.5 * num) / num;
+						num3 = 1.0;
+					}
+					else
+					{
+						num2 = 1.0;
+						num3 = 1.0 + 4.0 * (vmin + 0.75 * num - v) / num;
+					}
+				}
+			}
+			return Color.FromArgb((int)(num2 * 255.0), (int)(num3 * 255.0), (int)(num4 * 255.0));
+		}
+	}
+}
