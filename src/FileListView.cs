@@ -1,0 +1,97 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Speech;
+
+namespace Taldanor {
+	/// <summary>
+	/// The list of recordings in the File pane; each row's Tag is its Voice. Also reads and writes
+	/// word lists as tab-separated text with the Voice pane's columns.
+	/// </summary>
+	class FileListView : ListView
+	{
+		public FileListView()
+		{
+			var coll = Columns;
+			coll.Add("Title", 160).Tag = ListViewItemComparer.DataType.String;
+			coll.Add("Duration", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.TimeSpan;
+			coll.Add("Progress", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.Percent;
+		}
+
+		public Voice[] GetVoices()
+		{
+			return Items.Cast<ListViewItem>().Select(item => (Voice)item.Tag).ToArray();
+		}
+
+		public ListViewItem FindItem(Voice voice)
+		{
+			return Items.Cast<ListViewItem>().FirstOrDefault(item => item.Tag == voice);
+		}
+
+		public void AddVoice(Voice voice)
+		{
+			var title = voice.Title;
+			if (title == string.Empty)
+				title = Path.GetFileNameWithoutExtension(voice.Path);
+			var item = new ListViewItem(new string[] {
+				title,
+				voice.Duration.ToString(@"h\:mm\:ss"),
+				string.Empty,
+			});
+			item.Tag = voice;
+			Items.Add(item);
+			SetProgress(voice, voice.Words != null ? 1.0 : 0.0);
+		}
+
+		public void SetProgress(Voice voice, double progress)
+		{
+			var item = FindItem(voice);
+			if (item != null)
+				item.SubItems[2].Text = (progress * 100).ToString("0") + "%";
+		}
+
+		/// <summary>
+		/// Writes one word a line: offset, span, word, category, confidence, volume, F0 mean and
+		/// F0 skew, separated by tabs.
+		/// </summary>
+		public static async Task SaveWords(Word[] words, string path)
+		{
+			var text = new StringBuilder();
+			foreach (var word in words) {
+				text.AppendLine(string.Join("\t", new string[] {
+					word.Offset.ToString("R", CultureInfo.InvariantCulture),
+					word.Span.ToString("R", CultureInfo.InvariantCulture),
+					word.Text,
+					word.Category.ToString(),
+					word.Confidence.ToString("R", CultureInfo.InvariantCulture),
+					word.Volume.ToString("R", CultureInfo.InvariantCulture),
+					word.F0Mean.ToString(CultureInfo.InvariantCulture),
+					word.F0Skew.ToString("R", CultureInfo.InvariantCulture),
+				}));
+			}
+			using (var writer = new StreamWriter(path, false, Encoding.UTF8)) {
+				await writer.WriteAsync(text.ToString());
+			}
+		}
+
+		/// <summary>
+		/// Reads back a word list written by SaveWords.
+		/// </summary>
+		public static Word[] LoadWords(string path)
+		{
+			return File.ReadAllLines(path, Encoding.UTF8).Select(line => {
+				var s = line.Split('\t');
+				var word = new Word(s[2], double.Parse(s[0], CultureInfo.InvariantCulture), double.Parse(s[1], CultureInfo.InvariantCulture),
+					(Category)Enum.Parse(typeof(Category), s[3]), double.Parse(s[4], CultureInfo.InvariantCulture));
+				word.Volume = double.Parse(s[5], CultureInfo.InvariantCulture);
+				word.F0Mean = int.Parse(s[6], CultureInfo.InvariantCulture);
+				word.F0Skew = double.Parse(s[7], CultureInfo.InvariantCulture);
+				return word;
+			}).ToArray();
+		}
+	}
+}
