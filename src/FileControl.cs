@@ -124,13 +124,13 @@ namespace Taldanor {
 				return;
 			recognizing = true;
 			try {
-				if (recognizer == null) {
-					var configFile = Properties.Settings.Default.configFile;
-					recognizer = await Task.Run(() => new Recognizer(configFile));
-					recognizer.Updating += ReportProgress;
-				}
 				Voice voice;
 				while ((voice = listView.GetVoices().FirstOrDefault(x => x.Words == null)) != null) {
+					if (recognizer == null) {
+						var configFile = Properties.Settings.Default.configFile;
+						recognizer = await Task.Run(() => new Recognizer(configFile));
+						recognizer.Updating += ReportProgress;
+					}
 					recognizingVoice = voice;
 					cancellation = new CancellationTokenSource();
 					var token = cancellation.Token;

@@ -134,7 +134,8 @@ namespace Taldanor
 				// An unknown family name throws ArgumentException; the default font is then kept.
 				using (FontFamily font = new FontFamily(Properties.Settings.Default.fontFamily))
 				{
-					this.Font = new Font(font, this.Font.Size);
+					// By name: Mono's Font keeps the family, which is disposed right after.
+					this.Font = new Font(font.Name, this.Font.Size);
 				}
 			}
 			catch (ArgumentException)
