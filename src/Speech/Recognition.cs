@@ -108,9 +108,16 @@ namespace Speech
 			}
 
 			var words = new List<Word>();
+			// pocketsphinx counts frames from the decoder's first utterance on; the first segment,
+			// the sentence start, begins at this utterance's first frame.
+			int? first = null;
 			for (var seg = ps_seg_iter(decoder); seg != IntPtr.Zero; seg = ps_seg_next(seg)) {
 				int start, end, ascr, lscr, lback;
 				ps_seg_frames(seg, out start, out end);
+				if (first == null)
+					first = start;
+				start -= first.Value;
+				end -= first.Value;
 				ps_seg_prob(seg, out ascr, out lscr, out lback);
 				var frames = end - start + 1;
 				var category = Category.Other;

@@ -82,6 +82,19 @@ namespace Mono.WebKit
 			}
 		}
 
+		/// <summary>
+		/// WinForms refreshes the browser whenever the control is enabled or disabled, and forgets
+		/// the document until loading finishes again. The page lives only in memory, so it stays
+		/// as it is and loading finishes at once.
+		/// </summary>
+		internal void Reload()
+		{
+			if (this.LoadFinished != null)
+			{
+				this.LoadFinished(this, new LoadFinishedEventArgs(this.document.Url));
+			}
+		}
+
 		private void ShowText()
 		{
 			if (this.label != null && !this.label.IsDisposed)
@@ -202,8 +215,8 @@ namespace Mono.WebKit
 		bool INavigation.Back() => throw new NotSupportedException();
 		bool INavigation.Forward() => throw new NotSupportedException();
 		void INavigation.Home() => throw new NotSupportedException();
-		void INavigation.Reload() => throw new NotSupportedException();
-		void INavigation.Reload(ReloadOption option) => throw new NotSupportedException();
+		void INavigation.Reload() => this.browser.Reload();
+		void INavigation.Reload(ReloadOption option) => this.browser.Reload();
 		void INavigation.Stop() => throw new NotSupportedException();
 		void INavigation.Go(int index) => throw new NotSupportedException();
 		void INavigation.Go(int index, bool relative) => throw new NotSupportedException();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 using Xunit;
@@ -33,6 +34,8 @@ namespace Taldanor.Tests
 
 		static MainForm Start()
 		{
+			// As Application.Run does, so that the form's awaits come back to its thread.
+			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			var form = new MainForm();
 			form.Show();
 			Pump(() => Field<DockPanel>(form, "dockPanel").Contents.Count == 8, 10);

@@ -51,6 +51,9 @@ namespace Taldanor.Tests
 					for (int i = 1; i < progress.Count; i++)
 						Assert.True(progress[i] >= progress[i - 1]);
 
+					// A second run of the same recognizer places the words in this recording again.
+					Assert.All(recognizer.Recognize(voice, CancellationToken.None), x => Assert.True(x.Offset + x.Span <= voice.Duration.TotalSeconds + 0.05));
+
 					// Cancelled part way through, the run gives null and never reports 1.
 					progress.Clear();
 					using (var cancellation = new CancellationTokenSource()) {

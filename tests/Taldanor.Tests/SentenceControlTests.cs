@@ -76,6 +76,9 @@ namespace Taldanor.Tests
 				sentence.HighlightKeyword("ove");
 				Assert.Equal(new[] { "over" }, Marked(sentence, " mat"));
 
+				// A modal dialog disables the form, which refreshes the browser; the page stays.
+				sentence.Parent.Enabled = false;
+				sentence.Parent.Enabled = true;
 				sentence.HighlightWord(TimeSpan.FromSeconds(1.8));
 				Assert.Equal(new[] { "matter" }, Marked(sentence, " act"));
 				sentence.HighlightWord(TimeSpan.FromSeconds(6.2));
