@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 using Xunit;
@@ -34,8 +33,6 @@ namespace Taldanor.Tests
 
 		static MainForm Start()
 		{
-			// As Application.Run does, so that the form's awaits come back to its thread.
-			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			var form = new MainForm();
 			form.Show();
 			Pump(() => Field<DockPanel>(form, "dockPanel").Contents.Count == 8, 10);
@@ -74,84 +71,90 @@ namespace Taldanor.Tests
 		[Fact]
 		public void StartDocksEveryPaneAndViewReopensThem()
 		{
-			using (var form = Start()) {
-				Assert.Equal("Taldanor 1.0", form.Text);
-				var panes = Field<DockPanel>(form, "dockPanel").Contents.Cast<DockContent>().ToDictionary(x => x.TabText);
-				Assert.Equal(new[] { "File", "Search", "Sentence", "Sound Pressure", "Spectrum", "Video", "Voice", "Waveform" }, panes.Keys.OrderBy(x => x));
-				Assert.Equal(new[] { "Sound Pressure" }, panes.Values.Where(x => x.IsHidden).Select(x => x.TabText));
+			OnUiThread(() => {
+				using (var form = Start()) {
+					Assert.Equal("Taldanor 1.0", form.Text);
+					var panes = Field<DockPanel>(form, "dockPanel").Contents.Cast<DockContent>().ToDictionary(x => x.TabText);
+					Assert.Equal(new[] { "File", "Search", "Sentence", "Sound Pressure", "Spectrum", "Video", "Voice", "Waveform" }, panes.Keys.OrderBy(x => x));
+					Assert.Equal(new[] { "Sound Pressure" }, panes.Values.Where(x => x.IsHidden).Select(x => x.TabText));
 
-				Field<ToolStripMenuItem>(form, "soundPressureControlMenuItem").PerformClick();
-				Assert.False(panes["Sound Pressure"].IsHidden);
-				panes["Voice"].Activate();
-				panes["Voice"].Pane.CloseActiveContent();
-				Assert.True(panes["Voice"].IsHidden);
-				Field<ToolStripMenuItem>(form, "voiceControlMenuItem").PerformClick();
-				Assert.False(panes["Voice"].IsHidden);
-			}
+					Field<ToolStripMenuItem>(form, "soundPressureControlMenuItem").PerformClick();
+					Assert.False(panes["Sound Pressure"].IsHidden);
+					panes["Voice"].Activate();
+					panes["Voice"].Pane.CloseActiveContent();
+					Assert.True(panes["Voice"].IsHidden);
+					Field<ToolStripMenuItem>(form, "voiceControlMenuItem").PerformClick();
+					Assert.False(panes["Voice"].IsHidden);
+				}
+			});
 		}
 
 		[Fact]
 		public void AddedFilesAreRecognizedOpenedAndSearched()
 		{
-			var one = Speak(Path.Combine(dir, "one.wav"), "The weather is nice today. We are going to the park.");
-			var two = Speak(Path.Combine(dir, "two.wav"), "We are going to the park. My brother likes to read books.");
-			using (var form = Start()) {
-				var files = AddRecognized(form, one, two, one);
-				Assert.Equal(new[] { one, two }, files.GetVoices().Select(x => x.Path));
-				var rows = Rows(Field<ListView>(files, "listView"));
-				Assert.Matches(@"^one\|0:00:0\d\|100%$", rows[0]);
-				Assert.Matches(@"^two\|0:00:0\d\|100%$", rows[1]);
+			OnUiThread(() => {
+				var one = Speak(Path.Combine(dir, "one.wav"), "The weather is nice today. We are going to the park.");
+				var two = Speak(Path.Combine(dir, "two.wav"), "We are going to the park. My brother likes to read books.");
+				using (var form = Start()) {
+					var files = AddRecognized(form, one, two, one);
+					Assert.Equal(new[] { one, two }, files.GetVoices().Select(x => x.Path));
+					var rows = Rows(Field<ListView>(files, "listView"));
+					Assert.Matches(@"^one\|0:00:0\d\|100%$", rows[0]);
+					Assert.Matches(@"^two\|0:00:0\d\|100%$", rows[1]);
 
-				Open(files, 1);
-				var voice = files.GetVoices()[1];
-				var voiceList = Field<ListView>(Field<VoiceControl>(form, "voiceControl"), "listView");
-				Pump(() => voiceList.Items.Count == voice.Words.Length, 10);
-				Assert.Equal("two", Field<ToolStripStatusLabel>(form, "titleLabel").Text);
-				Pump(() => Field<MediaPlayer.State>(form, "playerState") == MediaPlayer.State.Started, 5);
-				var text = Field<SentenceControl>(form, "sentenceControl").Document.Body.InnerText;
-				Assert.Contains(voice.Words[0].Text, text);
+					Open(files, 1);
+					var voice = files.GetVoices()[1];
+					var voiceList = Field<ListView>(Field<VoiceControl>(form, "voiceControl"), "listView");
+					Pump(() => voiceList.Items.Count == voice.Words.Length, 10);
+					Assert.Equal("two", Field<ToolStripStatusLabel>(form, "titleLabel").Text);
+					Pump(() => Field<MediaPlayer.State>(form, "playerState") == MediaPlayer.State.Started, 5);
+					var text = Field<SentenceControl>(form, "sentenceControl").Document.Body.InnerText;
+					Assert.Contains(voice.Words[0].Text, text);
 
-				// A word both recordings hold is found in both, grouped by recording.
-				var keyword = files.GetVoices()[0].Words.Select(x => x.Text).Intersect(voice.Words.Select(x => x.Text)).First();
-				var results = Search(form, keyword);
-				Assert.Equal(new[] { "one", "two" }, results.Groups.Cast<ListViewGroup>().Select(x => x.Header));
-			}
+					// A word both recordings hold is found in both, grouped by recording.
+					var keyword = files.GetVoices()[0].Words.Select(x => x.Text).Intersect(voice.Words.Select(x => x.Text)).First();
+					var results = Search(form, keyword);
+					Assert.Equal(new[] { "one", "two" }, results.Groups.Cast<ListViewGroup>().Select(x => x.Header));
+				}
+			});
 		}
 
 		[Fact]
 		public void RemovedFileClearsViewsAndTheListComesBackAfterRestart()
 		{
-			var one = Speak(Path.Combine(dir, "one.wav"), "We are going to the park.");
-			var two = Speak(Path.Combine(dir, "two.wav"), "We are going to the park today.");
-			Voice kept;
-			using (var form = Start()) {
-				var files = AddRecognized(form, one, two);
-				kept = files.GetVoices()[1];
-				Open(files, 0);
-				var voiceList = Field<ListView>(Field<VoiceControl>(form, "voiceControl"), "listView");
-				Pump(() => voiceList.Items.Count > 0, 10);
+			OnUiThread(() => {
+				var one = Speak(Path.Combine(dir, "one.wav"), "We are going to the park.");
+				var two = Speak(Path.Combine(dir, "two.wav"), "We are going to the park today.");
+				Voice kept;
+				using (var form = Start()) {
+					var files = AddRecognized(form, one, two);
+					kept = files.GetVoices()[1];
+					Open(files, 0);
+					var voiceList = Field<ListView>(Field<VoiceControl>(form, "voiceControl"), "listView");
+					Pump(() => voiceList.Items.Count > 0, 10);
 
-				Raise(files, "HandleKeyDown", new KeyEventArgs(Keys.Delete));
-				Assert.Equal(new[] { two }, files.GetVoices().Select(x => x.Path));
-				Assert.Equal(0, voiceList.Items.Count);
-				Assert.Equal(string.Empty, Field<ToolStripStatusLabel>(form, "titleLabel").Text);
-				Assert.Equal(new[] { "two" }, Search(form, kept.Words[0].Text).Groups.Cast<ListViewGroup>().Select(x => x.Header));
+					Raise(files, "HandleKeyDown", new KeyEventArgs(Keys.Delete));
+					Assert.Equal(new[] { two }, files.GetVoices().Select(x => x.Path));
+					Assert.Equal(0, voiceList.Items.Count);
+					Assert.Equal(string.Empty, Field<ToolStripStatusLabel>(form, "titleLabel").Text);
+					Assert.Equal(new[] { "two" }, Search(form, kept.Words[0].Text).Groups.Cast<ListViewGroup>().Select(x => x.Header));
 
-				var column = Field<ListView>(files, "listView").Columns[0];
-				column.Width = 123;
-				column.DisplayIndex = 2;
-				form.Close();
-			}
-			using (var form = Start()) {
-				var files = Field<FileControl>(form, "fileControl");
-				// The words come back from the cache at once, without recognizing again.
-				var voice = files.GetVoices().Single();
-				Assert.Equal(kept.Hash, voice.Hash);
-				Assert.Equal(kept.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume), voice.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume));
-				var column = Field<ListView>(files, "listView").Columns[0];
-				Assert.Equal(123, column.Width);
-				Assert.Equal(2, column.DisplayIndex);
-			}
+					var column = Field<ListView>(files, "listView").Columns[0];
+					column.Width = 123;
+					column.DisplayIndex = 2;
+					form.Close();
+				}
+				using (var form = Start()) {
+					var files = Field<FileControl>(form, "fileControl");
+					// The words come back from the cache at once, without recognizing again.
+					var voice = files.GetVoices().Single();
+					Assert.Equal(kept.Hash, voice.Hash);
+					Assert.Equal(kept.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume), voice.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume));
+					var column = Field<ListView>(files, "listView").Columns[0];
+					Assert.Equal(123, column.Width);
+					Assert.Equal(2, column.DisplayIndex);
+				}
+			});
 		}
 	}
 }

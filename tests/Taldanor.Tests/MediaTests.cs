@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static Taldanor.Tests.TestSupport;
 
 namespace Taldanor.Tests
 {
@@ -26,19 +27,10 @@ namespace Taldanor.Tests
 			Directory.Delete(dir, true);
 		}
 
-		static void Run(string file, string args)
-		{
-			using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) {
-				p.WaitForExit();
-				Assert.Equal(0, p.ExitCode);
-			}
-		}
-
 		/// <summary>Speaks the text into a WAV; a title goes into a RIFF LIST/INFO chunk after the data.</summary>
 		string Speak(string text, string title = null)
 		{
-			var path = Path.Combine(dir, "voice.wav");
-			Run("espeak-ng", string.Format("-w \"{0}\" \"{1}\"", path, text));
+			var path = TestSupport.Speak(Path.Combine(dir, "voice.wav"), text);
 			if (title != null) {
 				var name = Encoding.ASCII.GetBytes(title + "\0\0").Take((title.Length + 2) & ~1).ToArray();
 				using (var w = new BinaryWriter(File.Open(path, FileMode.Open))) {
@@ -131,47 +123,40 @@ namespace Taldanor.Tests
 			Assert.Equal(unchecked((int)0x8007007B), x.HResult);
 		}
 
-		static void Pump(Func<bool> done, double seconds)
-		{
-			var watch = Stopwatch.StartNew();
-			while (!done()) {
-				Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
-				Application.DoEvents();
-				Thread.Sleep(10);
-			}
-		}
 
 		[Fact]
 		public void PlayerControlStartsPausesResumesAndEnds()
 		{
-			var path = Speak("hello world, this is a test of the player");
-			var states = new List<MediaPlayer.State>();
-			using (var control = new MediaPlayerControl()) {
-				control.StateChanged += (sender, e) => states.Add(e.PlayerState);
-				control.Show();
-				control.OpenURL(path);
-				control.CurrentTime = TimeSpan.FromSeconds(0.5);
-				Pump(() => states.Last() == MediaPlayer.State.Started, 5);
-				Assert.True(control.Controls.OfType<Label>().Single(x => x.Text == "NO VIDEO").Visible);
-				Assert.Equal(Seconds(path, (int)new FileInfo(path).Length - 44), control.TotalTime.TotalSeconds, 2);
-				var time = control.CurrentTime;
-				Assert.InRange(time.TotalSeconds, 0.5, 1.5);
-				Pump(() => control.CurrentTime > time + TimeSpan.FromSeconds(0.3), 1);
+			OnUiThread(() => {
+				var path = Speak("hello world, this is a test of the player");
+				var states = new List<MediaPlayer.State>();
+				using (var control = new MediaPlayerControl()) {
+					control.StateChanged += (sender, e) => states.Add(e.PlayerState);
+					control.Show();
+					control.OpenURL(path);
+					control.CurrentTime = TimeSpan.FromSeconds(0.5);
+					Pump(() => states.Last() == MediaPlayer.State.Started, 5);
+					Assert.True(control.Controls.OfType<Label>().Single(x => x.Text == "NO VIDEO").Visible);
+					Assert.Equal(Seconds(path, (int)new FileInfo(path).Length - 44), control.TotalTime.TotalSeconds, 2);
+					var time = control.CurrentTime;
+					Assert.InRange(time.TotalSeconds, 0.5, 1.5);
+					Pump(() => control.CurrentTime > time + TimeSpan.FromSeconds(0.3), 1);
 
-				control.Pause();
-				Pump(() => states.Last() == MediaPlayer.State.Paused, 2);
-				time = control.CurrentTime;
-				Thread.Sleep(300);
-				Assert.Equal(time, control.CurrentTime);
+					control.Pause();
+					Pump(() => states.Last() == MediaPlayer.State.Paused, 2);
+					time = control.CurrentTime;
+					Thread.Sleep(300);
+					Assert.Equal(time, control.CurrentTime);
 
-				control.Play();
-				Pump(() => states.Last() == MediaPlayer.State.Started, 2);
-				Assert.True(control.CurrentTime >= time);
-				Pump(() => states.Last() == MediaPlayer.State.Ended, control.TotalTime.TotalSeconds + 2);
-				Assert.Equal(new[] {
-					MediaPlayer.State.Ready, MediaPlayer.State.OpenPending, MediaPlayer.State.Seeking, MediaPlayer.State.Started,
-					MediaPlayer.State.Paused, MediaPlayer.State.Started, MediaPlayer.State.Ended }, states.ToArray());
-			}
+					control.Play();
+					Pump(() => states.Last() == MediaPlayer.State.Started, 2);
+					Assert.True(control.CurrentTime >= time);
+					Pump(() => states.Last() == MediaPlayer.State.Ended, control.TotalTime.TotalSeconds + 2);
+					Assert.Equal(new[] {
+						MediaPlayer.State.Ready, MediaPlayer.State.OpenPending, MediaPlayer.State.Seeking, MediaPlayer.State.Started,
+						MediaPlayer.State.Paused, MediaPlayer.State.Started, MediaPlayer.State.Ended }, states.ToArray());
+				}
+			});
 		}
 	}
 }

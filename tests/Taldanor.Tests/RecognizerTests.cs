@@ -14,20 +14,10 @@ namespace Taldanor.Tests
 		// The configuration that ships next to the exe, naming the pocketsphinx-en-us model.
 		static readonly string JconfFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model", "en-us.jconf");
 
-		static string Speak(string text)
-		{
-			var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
-			using (var process = Process.Start(new ProcessStartInfo("espeak-ng", "-w \"" + path + "\" \"" + text + "\"") { UseShellExecute = false })) {
-				process.WaitForExit();
-				Assert.Equal(0, process.ExitCode);
-			}
-			return path;
-		}
-
 		[Fact]
 		public async Task RecognizesSpokenSentencesAndStopsWhenCancelled()
 		{
-			var path = Speak("The weather is nice today. We are going to the park. My brother likes to read books.");
+			var path = TestSupport.Speak(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav"), "The weather is nice today. We are going to the park. My brother likes to read books.");
 			try {
 				var voice = await Voice.Create(path);
 				using (var recognizer = new Recognizer(JconfFile)) {

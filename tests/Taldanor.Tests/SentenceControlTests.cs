@@ -26,6 +26,11 @@ namespace Taldanor.Tests
 
 		static void Run(Action<SentenceControl> test)
 		{
+			TestSupport.OnUiThread(() => Show(test));
+		}
+
+		static void Show(Action<SentenceControl> test)
+		{
 			using (Form form = new Form())
 			{
 				SentenceControl sentence = new SentenceControl();

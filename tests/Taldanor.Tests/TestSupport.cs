@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -9,6 +11,44 @@ namespace Taldanor.Tests
 {
 	static class TestSupport
 	{
+		static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+
+		static TestSupport()
+		{
+			var thread = new Thread(() => {
+				// As Application.Run does, so that the forms' awaits come back to this thread.
+				SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+				foreach (var action in uiWork.GetConsumingEnumerable())
+					action();
+			});
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+		}
+
+		/// <summary>
+		/// Runs a test's windows on one thread for all tests: Mono's WinForms posts every await's
+		/// continuation to the thread that made the first window.
+		/// </summary>
+		public static void OnUiThread(Action test)
+		{
+			ExceptionDispatchInfo error = null;
+			using (var done = new ManualResetEventSlim()) {
+				uiWork.Add(() => {
+					try {
+						test();
+					} catch (Exception x) {
+						error = ExceptionDispatchInfo.Capture(x);
+					} finally {
+						done.Set();
+					}
+				});
+				done.Wait();
+			}
+			if (error != null)
+				error.Throw();
+		}
+
 		/// <summary>Runs a program and expects it to succeed.</summary>
 		public static void Run(string file, string args)
 		{
