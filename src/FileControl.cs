@@ -32,6 +32,10 @@ namespace Taldanor {
 		public FileControl()
 		{
 			InitializeComponent();
+			var coll = listView.Columns;
+			coll.Add("Title", 160).Tag = ListViewItemComparer.DataType.String;
+			coll.Add("Duration", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.TimeSpan;
+			coll.Add("Progress", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.Percent;
 			RestoreList();
 		}
 
@@ -194,49 +198,17 @@ namespace Taldanor {
 
 		void SortLists(object sender, ColumnClickEventArgs e)
 		{
-			var type = (ListViewItemComparer.DataType)listView.Columns[e.Column].Tag;
-			// The first column click just installs the comparer, which sorts on assignment.
-			if (listView.ListViewItemSorter == null) {
-				listView.ListViewItemSorter = new ListViewItemComparer(e.Column, SortOrder.Ascending, type);
-				return;
-			}
-			((ListViewItemComparer)listView.ListViewItemSorter).SetColumn(e.Column, type);
-			listView.Sort();
+			listView.SortColumn(e.Column);
 		}
 
-		/// <summary>
-		/// Restores widths and display order from comma-separated lists saved by GetColumn; both
-		/// lists need one entry per column.
-		/// </summary>
 		public void SetColumn(string width, string index)
 		{
-			// Empty strings mean nothing was saved, so the defaults stay.
-			if (width == string.Empty)
-				return;
-			if (index == string.Empty)
-				return;
-			string[] s1 = width.Split(new char[] { ',' });
-			string[] s2 = index.Split(new char[] { ',' });
-			var count = listView.Columns.Count;
-			SuspendLayout();
-			for (int i = 0; i < count; ++i) {
-				listView.Columns[i].Width = int.Parse(s1[i]);
-				listView.Columns[i].DisplayIndex = int.Parse(s2[i]);
-			}
-			ResumeLayout(false);
+			listView.SetColumn(width, index);
 		}
 
 		public void GetColumn(out string width, out string index)
 		{
-			var count = listView.Columns.Count;
-			var xs1 = new string[count];
-			var xs2 = new string[count];
-			for (int i = 0; i < count; ++i) {
-				xs1[i] = listView.Columns[i].Width.ToString();
-				xs2[i] = listView.Columns[i].DisplayIndex.ToString();
-			}
-			width = String.Join(",", xs1);
-			index = String.Join(",", xs2);
+			listView.GetColumn(out width, out index);
 		}
 
 		/// <summary>

@@ -9,17 +9,57 @@ using Speech;
 
 namespace Taldanor {
 	/// <summary>
-	/// The list of recordings in the File pane; each row's Tag is its Voice. Also reads and writes
-	/// word lists as tab-separated text with the Voice pane's columns.
+	/// A list whose columns sort by their ListViewItemComparer type and keep their widths and
+	/// order. In the File pane each row's Tag is its Voice. Also reads and writes word lists as
+	/// tab-separated text with the Voice pane's columns.
 	/// </summary>
 	class FileListView : ListView
 	{
-		public FileListView()
+		public void SortColumn(int column)
 		{
-			var coll = Columns;
-			coll.Add("Title", 160).Tag = ListViewItemComparer.DataType.String;
-			coll.Add("Duration", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.TimeSpan;
-			coll.Add("Progress", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.Percent;
+			var type = (ListViewItemComparer.DataType)Columns[column].Tag;
+			// The first column click just installs the comparer, which sorts on assignment.
+			if (ListViewItemSorter == null) {
+				ListViewItemSorter = new ListViewItemComparer(column, SortOrder.Ascending, type);
+				return;
+			}
+			((ListViewItemComparer)ListViewItemSorter).SetColumn(column, type);
+			Sort();
+		}
+
+		/// <summary>
+		/// Restores widths and display order from comma-separated lists saved by GetColumn; both
+		/// lists need one entry per column.
+		/// </summary>
+		public void SetColumn(string width, string index)
+		{
+			// Empty strings mean nothing was saved, so the defaults stay.
+			if (width == string.Empty)
+				return;
+			if (index == string.Empty)
+				return;
+			string[] s1 = width.Split(new char[] { ',' });
+			string[] s2 = index.Split(new char[] { ',' });
+			var count = Columns.Count;
+			SuspendLayout();
+			for (int i = 0; i < count; ++i) {
+				Columns[i].Width = int.Parse(s1[i]);
+				Columns[i].DisplayIndex = int.Parse(s2[i]);
+			}
+			ResumeLayout(false);
+		}
+
+		public void GetColumn(out string width, out string index)
+		{
+			var count = Columns.Count;
+			var xs1 = new string[count];
+			var xs2 = new string[count];
+			for (int i = 0; i < count; ++i) {
+				xs1[i] = Columns[i].Width.ToString();
+				xs2[i] = Columns[i].DisplayIndex.ToString();
+			}
+			width = String.Join(",", xs1);
+			index = String.Join(",", xs2);
 		}
 
 		public Voice[] GetVoices()
