@@ -146,9 +146,13 @@ namespace Taldanor
                         // start > end, and GetSoundPressure then divides by a negative count.
                         int end = Math.Min((int)((word.Offset + word.Span) * sampleRate), samples.Length);
                         word.Volume = GetSoundPressure(samples, start, end);
-                        // Pitch is not computed; both F0 fields are always zero.
-                        word.F0Mean = 0;
-                        word.F0Skew = 0;
+                        // The mean and skewness of the fundamental frequency over the word's
+                        // voiced frames.
+                        double[] f0 = GetF0(samples, start, end, sampleRate).Where(x => x > 0).ToArray();
+                        double mean = f0.Length == 0 ? 0.0 : f0.Average();
+                        double deviation = f0.Length == 0 ? 0.0 : Math.Sqrt(f0.Average(x => (x - mean) * (x - mean)));
+                        word.F0Mean = (int)Math.Round(mean);
+                        word.F0Skew = deviation == 0.0 ? 0.0 : f0.Average(x => Math.Pow((x - mean) / deviation, 3));
                         result.Add(word);
                     }
                 }

@@ -32,6 +32,7 @@ namespace Taldanor.Tests
 						Assert.True(x.Span > 0);
 						Assert.True(x.Volume > 0);
 					});
+					Assert.Contains(words, x => x.F0Mean > 60 && x.F0Mean < 400);
 					for (int i = 1; i < words.Length; i++)
 						Assert.True(words[i].Offset > words[i - 1].Offset);
 					Assert.True(words.Last().Offset + words.Last().Span <= voice.Duration.TotalSeconds + 0.05);
