@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 using Xunit;
@@ -66,6 +67,36 @@ namespace Taldanor.Tests
 			var search = Field<SearchControl>(form, "searchControl");
 			Field<TextBox>(search, "keywordTextBox").Text = keyword;
 			return Field<ListView>(search, "searchResultListView");
+		}
+
+		static void Click(SeekControl control, MouseButtons button, double x)
+		{
+			var e = new MouseEventArgs(button, 1, (int)(control.ClientSize.Width * x), 5, 0);
+			typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+		}
+
+		[Fact]
+		public void ClickingTheWaveformSeeksAndRightClickShowsTenSeconds()
+		{
+			OnUiThread(() => {
+				var path = Speak(Path.Combine(dir, "count.wav"), "one two three four five six seven eight nine ten");
+				using (var form = Start()) {
+					Open(AddRecognized(form, path), 0);
+					var player = Field<MediaPlayerControl>(form, "mediaPlayerControl");
+					Pump(() => Field<MediaPlayer.State>(form, "playerState") == MediaPlayer.State.Started, 5);
+					player.Pause();
+					Pump(() => Field<MediaPlayer.State>(form, "playerState") == MediaPlayer.State.Paused, 5);
+
+					var waveform = Field<WaveformControl>(form, "waveformControl");
+					var half = TimeSpan.FromTicks(player.TotalTime.Ticks / 2);
+					Click(waveform, MouseButtons.Left, 0.5);
+					Pump(() => Math.Abs((player.CurrentTime - half).TotalSeconds) < 0.05, 5);
+					// The detail view spans 10 s around the current time.
+					Click(waveform, MouseButtons.Right, 0);
+					Click(waveform, MouseButtons.Left, 0.55);
+					Pump(() => Math.Abs((player.CurrentTime - half - TimeSpan.FromSeconds(0.5)).TotalSeconds) < 0.05, 5);
+				}
+			});
 		}
 
 		[Fact]
@@ -150,6 +181,8 @@ namespace Taldanor.Tests
 					var voice = files.GetVoices().Single();
 					Assert.Equal(kept.Hash, voice.Hash);
 					Assert.Equal(kept.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume), voice.Words.Select(x => x.Text + x.Offset + x.Span + x.Volume));
+					// Kept as the Voice pane's "save as text file" writes them: its eight columns.
+					Assert.All(File.ReadLines(Path.Combine(ExeDirectory, "cache", kept.Hash + ".tsv")), x => Assert.Equal(8, x.Split('\t').Length));
 					var column = Field<ListView>(files, "listView").Columns[0];
 					Assert.Equal(123, column.Width);
 					Assert.Equal(2, column.DisplayIndex);
