@@ -161,7 +161,8 @@ namespace Taldanor {
 
 		void ReportProgress(object sender, Speech.ProgressEventArgs e)
 		{
-			if (IsDisposed)
+			// A pane never shown has no window to show the progress in.
+			if (IsDisposed || !IsHandleCreated)
 				return;
 			BeginInvoke(new MethodInvoker(() => listView.SetProgress((Voice)sender, e.Progress)));
 		}
