@@ -107,14 +107,13 @@ namespace Taldanor
         {
           stdDev += ( normData[i][j] - mean ) * ( normData[i][j] - mean );
         }
-        // This is the variance, not its square root, so each column is divided by the variance; a
-        // column where every value is equal gives variance 0 and the division yields NaN.
-        stdDev /= normData.Length;
+        // The standard deviation; a column whose values are all equal has none and becomes 0.
+        stdDev = Math.Sqrt( stdDev / normData.Length );
 
         // 全データの平均値からのばらつきを補正する（データを正規化する）
         for ( int i = 0; i < normData.Length; i++ )
         {
-          normData[i][j] = ( normData[i][j] - mean ) / stdDev;
+          normData[i][j] = stdDev == 0.0 ? 0.0 : ( normData[i][j] - mean ) / stdDev;
         }
       }
 

@@ -90,7 +90,22 @@ namespace Taldanor.Tests
 				Assert.Equal(new[] { "over" }, Marked(sentence, " act"));
 				sentence.HighlightWord(TimeSpan.FromSeconds(4.0));
 				Assert.Empty(Marked(sentence, " act"));
+
+				// Words without pauses between them make one chapter.
+				sentence.UpdateDocument(new[] { new Word("one", 0.0, 0.5, Category.Noun, -10), new Word("two", 0.5, 0.5, Category.Noun, -10), new Word("three", 1.0, 0.5, Category.Noun, -10) });
+				Assert.Contains("onetwothree", shown.Text);
+				Assert.DoesNotContain("2. ", shown.Text);
 			});
+		}
+
+		[Fact]
+		public void ClusteringWeighsEveryColumnAlike()
+		{
+			// The second column splits the points; the first, of small spread, does not.
+			KMeans kMeans = new KMeans(new[] { new[] { 0.0, 0 }, new[] { 0.1, 0 }, new[] { 0.2, 0 }, new[] { 0.0, 100 }, new[] { 0.1, 100 }, new[] { 0.2, 100 } });
+			int[] clusters = kMeans.Classify(2);
+			Assert.Equal(new[] { clusters[0], clusters[0], clusters[0], clusters[3], clusters[3], clusters[3] }, clusters);
+			Assert.NotEqual(clusters[0], clusters[3]);
 		}
 
 		[Fact]
