@@ -168,9 +168,9 @@ namespace Taldanor
 
             this.ReadSamples(out bytes);
             // Assumes 16-bit samples; any odd trailing byte is dropped by the integer division,
-            // and BlockCopy only fills the first bytes.Length bytes.
+            // and BlockCopy copies only the bytes of whole samples.
             result = new short[bytes.Length / 2];
-            Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
+            Buffer.BlockCopy(bytes, 0, result, 0, result.Length * 2);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace Taldanor
                     MFError.ThrowExceptionForHR(hr);
 
                     // Check whether stream ended.
-                    if (flags == MF_SOURCE_READER_FLAG.EndOfStream)
+                    if ((flags & MF_SOURCE_READER_FLAG.EndOfStream) != 0)
                     {
                         break;
                     }
@@ -376,6 +376,11 @@ namespace Taldanor
             finally
             {
                 // Release resources.
+                if (mediaSource != null)
+                {
+                    mediaSource.Shutdown();
+                }
+
                 COMBase.SafeRelease(mediaSource);
                 COMBase.SafeRelease(presentationDescriptor);
                 COMBase.SafeRelease(metadataProvider);

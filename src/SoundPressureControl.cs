@@ -46,8 +46,8 @@ namespace Taldanor
 						num2 = num6;
 					}
 				}
-				// If every frame is silent, the maximum is 0 and the gain becomes infinity.
-				this.gain = 1f / num2;
+				// If every frame is silent, the maximum is 0 and the gain stays 0.
+				this.gain = num2 > 0f ? 1f / num2 : 0f;
 			}
 			this.SetTotalTime(totalTime);
 		}

@@ -83,8 +83,12 @@ namespace Taldanor {
 					}
 				}
 				byte[] buffer;
-				using (var reader = new MediaReader(cachePath)) {
-					reader.ReadSamples(out buffer);
+				// Taken after the check too, so a cache file still being written is read once it is
+				// whole.
+				lock (waveformLock) {
+					using (var reader = new MediaReader(cachePath)) {
+						reader.ReadSamples(out buffer);
+					}
 				}
 				var cache = Array.ConvertAll(buffer, (byte x) => (x - 128.0f) / 128.0f);
 				return waveform = cache;
@@ -114,7 +118,7 @@ namespace Taldanor {
 						NAudio.Dsp.FastFourierTransform.FFT(true, log2m, array2);
 						for (int ff = 0; ff < length; ff++) {
 							var amplitude = Math.Sqrt(array2[ff].X * array2[ff].X + array2[ff].Y * array2[ff].Y);
-							var db = 10.0 * Math.Log10(amplitude);
+							var db = 20.0 * Math.Log10(amplitude);
 							// Levels at or below -60 dB clamp to 0 after the inversion below; 0 dB
 							// maps to 1.
 							var db2 = db < -60 ? 1 : db / -60;
@@ -145,16 +149,17 @@ namespace Taldanor {
 					throw new FormatException("invalid file format", x);
 				}
 				byte[] hashValue;
+				TimeSpan duration;
 				// The hash covers the decoded samples, not the file bytes, so it identifies the
 				// audio content.
+				using (reader)
 				using (var md5 = MD5.Create()) {
 					byte[] data;
 					reader.ReadSamples(out data);
 					hashValue = md5.ComputeHash(data);
+					duration = reader.GetDuration();
 				}
 				var hash = BitConverter.ToString(hashValue).Replace("-", string.Empty);
-				var duration = reader.GetDuration();
-				reader.Dispose();
 				var modified = System.IO.File.GetLastWriteTime(path);
 				var title = MediaReader.GetTitle(path);
 				if (title == null)

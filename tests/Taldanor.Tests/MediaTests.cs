@@ -77,12 +77,25 @@ namespace Taldanor.Tests
 			Assert.True(File.Exists(cache));
 			// Another voice of the same recording reads its waveform from the cache.
 			Assert.Equal(waveform, await (await Voice.Create(path)).GetWaveform());
+
+			// A cache file that is still being written is read once it is whole.
+			var other = await Voice.Create(path);
+			var whole = File.ReadAllBytes(cache);
+			Task<float[]> read;
+			lock (Field<object>(other, "waveformLock")) {
+				File.WriteAllBytes(cache, whole.Take(whole.Length / 2).ToArray());
+				read = other.GetWaveform();
+				Thread.Sleep(500);
+				File.WriteAllBytes(cache, whole);
+			}
+			Assert.Equal(waveform, await read);
 			File.Delete(cache);
 
 			var spectrum = await voice.GetSpectrum();
 			Assert.Equal(waveform.Length / 256 * 4, spectrum.GetLength(0));
 			Assert.Equal(128, spectrum.GetLength(1));
-			Assert.Contains(spectrum.Cast<float>(), x => x > 0.5f);
+			// Speech has bins above -45 dB.
+			Assert.Contains(spectrum.Cast<float>(), x => x > 0.25f);
 		}
 
 		[Fact]
@@ -117,6 +130,15 @@ namespace Taldanor.Tests
 				reader.ReadSamples(out back);
 			}
 			Assert.Equal(span, back);
+
+			// An odd byte at the end of 8-bit samples read as 16-bit ones is dropped.
+			var odd = Path.Combine(dir, "odd.wav");
+			using (var writer = new MediaWriter(odd, new WaveFormat(1, 8000, 8)))
+				writer.WriteSamples(new byte[] { 1, 2, 3, 4, 5 });
+			short[] shorts;
+			using (var reader = new MediaReader(odd))
+				reader.ReadSamples(out shorts);
+			Assert.Equal(new short[] { 0x0201, 0x0403 }, shorts);
 
 			// VoiceControl falls back to another name on this code.
 			var x = Assert.Throws<MediaFoundation.Misc.MFException>(() => new MediaWriter(Path.Combine(dir, new string('a', 300) + ".wav"), format));
