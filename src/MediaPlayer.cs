@@ -118,7 +118,10 @@ namespace Taldanor
             get {
                 long t = 0;
                 lock (this.critsec) {
-                    MFError.ThrowExceptionForHR(this.clock.GetTime(out t));
+                    // There is no clock until the topology is ready, and none after closing.
+                    if (this.clock != null) {
+                        MFError.ThrowExceptionForHR(this.clock.GetTime(out t));
+                    }
                 }
 
                 return TimeSpan.FromTicks(t);
@@ -593,12 +596,12 @@ namespace Taldanor
 
             HResult result = HResult.S_OK;
 
-            // A failed status is thrown here, except that the handled status checks below never
-            // see it.
             MFError.ThrowExceptionForHR(mediaEvent.GetStatus(out result));
 
-            // Events carrying MF_E_TOPO_CODEC_NOT_FOUND are skipped without being dispatched.
+            // Events carrying MF_E_TOPO_CODEC_NOT_FOUND are skipped without being dispatched; any
+            // other failed status is thrown.
             if (result != HResult.MF_E_TOPO_CODEC_NOT_FOUND) {
+                MFError.ThrowExceptionForHR(result);
                 MediaEventType meType = MediaEventType.MEUnknown;
                 MFError.ThrowExceptionForHR(mediaEvent.GetType(out meType));
 

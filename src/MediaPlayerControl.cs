@@ -44,8 +44,8 @@ namespace Taldanor
         /// <returns>The duration of the current media content.</returns>
         public TimeSpan TotalTime
         {
-            // Throws NullReferenceException if read before the window handle exists, because the
-            // player is only created in OnHandleCreated; CurrentTime guards against this but
+            // Throws NullReferenceException if read while the window handle is destroyed, because
+            // the player lives only as long as the handle; CurrentTime guards against this but
             // TotalTime does not.
             get { return this.mediaPlayer.Duration; }
         }
@@ -58,8 +58,8 @@ namespace Taldanor
             [DebuggerStepThrough]
             get
             {
-                // Before the handle is created there is no player, so the position reads as zero
-                // instead of throwing.
+                // Without a handle there is no player, so the position reads as zero instead of
+                // throwing.
                 if (this.mediaPlayer == null)
                 {
                     return TimeSpan.Zero;
@@ -73,7 +73,7 @@ namespace Taldanor
             [DebuggerStepThrough]
             set
             {
-                // A seek issued before the handle exists is dropped silently rather than queued.
+                // A seek issued without a handle is dropped silently rather than queued.
                 if (this.mediaPlayer == null)
                 {
                     return;
@@ -114,13 +114,13 @@ namespace Taldanor
         /// <param name="e">A <see cref="EventArgs"/> that contains the event data.</param>
         protected override void OnHandleDestroyed(EventArgs e)
         {
-            // The player is disposed here and again in Dispose; this relies on MediaPlayer.Dispose
-            // tolerating a second call.
+            // The player goes with the window it renders into; a new handle makes a new player.
             base.OnHandleDestroyed(e);
 
             if (this.mediaPlayer != null)
             {
                 this.mediaPlayer.Dispose();
+                this.mediaPlayer = null;
             }
         }
 
@@ -163,8 +163,8 @@ namespace Taldanor
         /// <param name="e">A <see cref="MediaEventArgs"/> that contains the event data.</param>
         private void HandleEvent(object sender, MediaEventArgs e)
         {
-            // After disposal Invoke would throw, and the player has already been released.
-            if (this.IsDisposed) // The control may exist after disposing.
+            // Without a handle Invoke would throw, and the player has already been released.
+            if (this.IsDisposed || !this.IsHandleCreated) // The control may exist after disposing.
             {
                 return;
             }
@@ -225,6 +225,12 @@ namespace Taldanor
         /// <param name="url">The path to the media content.</param>
         public void OpenURL(string url)
         {
+            // A pane that is not shown may have no handle, and so no player, until one is made.
+            if (!this.IsHandleCreated)
+            {
+                this.CreateHandle();
+            }
+
             this.mediaPlayer.OpenURL(url);
         }
 
@@ -233,6 +239,12 @@ namespace Taldanor
         /// </summary>
         public void ClosePlayer()
         {
+            // Without a handle there is no player, and nothing is open.
+            if (this.mediaPlayer == null)
+            {
+                return;
+            }
+
             this.mediaPlayer.Close();
         }
 
@@ -241,6 +253,12 @@ namespace Taldanor
         /// </summary>
         public void Play()
         {
+            // Without a handle there is no player, and nothing is open.
+            if (this.mediaPlayer == null)
+            {
+                return;
+            }
+
             this.mediaPlayer.Play();
         }
 
@@ -249,6 +267,12 @@ namespace Taldanor
         /// </summary>
         public void Pause()
         {
+            // Without a handle there is no player, and nothing is open.
+            if (this.mediaPlayer == null)
+            {
+                return;
+            }
+
             this.mediaPlayer.Pause();
         }
 

@@ -161,11 +161,16 @@ namespace Taldanor
             this.recognition.Pass1Progress += pass1ProgressHandler;
             this.recognition.Pass2Result += pass2Handler;
             // Recognize runs synchronously, so both handlers fire during this call and can be
-            // removed right after it.
-            this.recognition.Recognize(samples);
-            // The handlers are not removed if Recognize throws.
-            this.recognition.Pass1Progress -= pass1ProgressHandler;
-            this.recognition.Pass2Result -= pass2Handler;
+            // removed right after it, also when it throws.
+            try
+            {
+                this.recognition.Recognize(samples);
+            }
+            finally
+            {
+                this.recognition.Pass1Progress -= pass1ProgressHandler;
+                this.recognition.Pass2Result -= pass2Handler;
+            }
 
             if (terminated || token.IsCancellationRequested)
             {

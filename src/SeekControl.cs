@@ -91,6 +91,11 @@ namespace Taldanor
         protected void SetTotalTime(TimeSpan totalTime)
         {
             // Clearing the cached summary makes the next paint rebuild it for the new content.
+            if (this.background != null)
+            {
+                this.background.Dispose();
+            }
+
             this.background = null;
             this.totalTime = totalTime;
             this.currentTime = TimeSpan.Zero;
@@ -192,6 +197,11 @@ namespace Taldanor
             base.OnResize(e);
 
             // 縮尺変更にあわせてバックグラウンドを再描画.
+            if (this.background != null)
+            {
+                this.background.Dispose();
+            }
+
             this.background = null;
 
             this.Invalidate();
@@ -332,6 +342,8 @@ namespace Taldanor
                 {
                     this.background.Dispose();
                 }
+
+                this.timeInfo.Dispose();
             }
 
             base.Dispose(disposing);

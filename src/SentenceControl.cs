@@ -509,10 +509,6 @@ namespace Taldanor
 				return;
 			}
 			int[] array = Sentence.Find(this.words, keyword);
-			if (array.Length == 0)
-			{
-				return;
-			}
 			HtmlElementCollection elementsByTagName = base.Document.GetElementById("con").GetElementsByTagName("A");
 			foreach (HtmlElement htmlElement in elementsByTagName)
 			{
@@ -523,6 +519,10 @@ namespace Taldanor
 				{
 					htmlElement.SetAttribute("className", attribute.Replace(" mat", ""));
 				}
+			}
+			if (array.Length == 0)
+			{
+				return;
 			}
 			int[] array2 = array;
 			for (int j = 0; j < array2.Length; j++)

@@ -66,13 +66,14 @@ namespace Taldanor {
 		Bitmap CreateBitmap(Size size, PointF[] points)
 		{
 			var bmp = new Bitmap(size.Width, size.Height);
-			var g = Graphics.FromImage(bmp);
-			// Moves the origin to mid-height, so the negated samples plot above and below the
-			// centre line.
-			g.TranslateTransform(0, (float)size.Height / 2);
-			g.SmoothingMode = SmoothingMode.AntiAlias;
-			using (var pen = new Pen(ForeColor))
-				g.DrawLines(pen, points);
+			using (var g = Graphics.FromImage(bmp)) {
+				// Moves the origin to mid-height, so the negated samples plot above and below the
+				// centre line.
+				g.TranslateTransform(0, (float)size.Height / 2);
+				g.SmoothingMode = SmoothingMode.AntiAlias;
+				using (var pen = new Pen(ForeColor))
+					g.DrawLines(pen, points);
+			}
 			return bmp;
 		}
 	}
