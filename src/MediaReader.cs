@@ -223,7 +223,7 @@ namespace Taldanor
                 {
                     int actualStreamIndex = 0;
                     MF_SOURCE_READER_FLAG flags = 0;
-                    long position2 = 0;
+                    long timestamp = 0;
                     HResult hr = 0;
 
                     // Only ReadSample runs under the lock; buffer copying happens outside it so
@@ -235,7 +235,7 @@ namespace Taldanor
                             MF_SOURCE_READER_CONTROL_FLAG.None,
                             out actualStreamIndex,
                             out flags,
-                            out position2,
+                            out timestamp,
                             out sample);
                     }
 
