@@ -261,17 +261,17 @@ namespace Taldanor
 
       for ( int mean_index = 0; mean_index < means.Length; ++mean_index )
       {
-        for ( int data_index = 0; data_index < means[mean_index].Length; ++data_index )
+        for ( int j = 0; j < means[mean_index].Length; ++j )
         {
-          means[mean_index][data_index] = 0.0;
+          means[mean_index][j] = 0.0;
         }
       }
       for ( int data_index = 0; data_index < data.Length; ++data_index )
       {
         int clusterIndex = this.clusterIndices[data_index];
-        for ( int mean_index = 0; mean_index < data[data_index].Length; mean_index++ )
+        for ( int j = 0; j < data[data_index].Length; j++ )
         {
-          means[clusterIndex][mean_index] += data[data_index][mean_index];
+          means[clusterIndex][j] += data[data_index][j];
         }
       }
 
@@ -279,10 +279,10 @@ namespace Taldanor
       for ( int mean_index = 0; mean_index < means.Length; ++mean_index )
       {
         int cluster_num = clusterNum[mean_index];
-        for ( int data_index = 0; data_index < means[mean_index].Length; ++data_index )
+        for ( int j = 0; j < means[mean_index].Length; ++j )
         {
           // Centres are averages of normalised values, not raw ones.
-          means[mean_index][data_index] /= cluster_num;
+          means[mean_index][j] /= cluster_num;
         }
       }
     }
