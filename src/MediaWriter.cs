@@ -102,13 +102,13 @@ namespace Taldanor
                 // Set up the buffer.
                 int length = samples.Length;
                 MFError.ThrowExceptionForHR(MFExtern.MFCreateMemoryBuffer(length, out mediaBuffer));
-                IntPtr maxLengthPtr;
+                IntPtr ptr;
                 int maxLength;
                 int currentLength = 0;
-                MFError.ThrowExceptionForHR(mediaBuffer.Lock(out maxLengthPtr, out maxLength, out currentLength));
+                MFError.ThrowExceptionForHR(mediaBuffer.Lock(out ptr, out maxLength, out currentLength));
                 // The whole input is copied into one buffer of exactly its length, so memory use
                 // is about twice the input size while writing.
-                Marshal.Copy(samples, 0, maxLengthPtr, length);
+                Marshal.Copy(samples, 0, ptr, length);
                 MFError.ThrowExceptionForHR(mediaBuffer.Unlock());
                 // The buffer's current length must be set explicitly after the copy, or the sample
                 // is treated as empty.
