@@ -74,10 +74,10 @@ namespace Taldanor {
 			listView.BeginUpdate();
 			listView.Items.Clear();
 			if (this.words != null) {
-				var arr = new ListViewItem[this.words.Length];
+				var items = new ListViewItem[this.words.Length];
 				for (int i = 0; i < this.words.Length; ++i) {
 					var word = this.words[i];
-					var array = new string[] {
+					var subItems = new string[] {
 						word.Offset.ToString("0.00"),
 						word.Span.ToString("0.00"),
 						word.ToString(),
@@ -87,10 +87,10 @@ namespace Taldanor {
 						word.F0Mean.ToString(),
 						word.F0Skew.ToString("0.00"),
 					};
-					arr[i] = new ListViewItem(array);
-					arr[i].Tag = word;
+					items[i] = new ListViewItem(subItems);
+					items[i].Tag = word;
 				}
-				listView.Items.AddRange(arr);
+				listView.Items.AddRange(items);
 			}
 			listView.EndUpdate();
 			saveTextButton.Enabled = this.words != null;
