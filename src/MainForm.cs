@@ -132,10 +132,10 @@ namespace Taldanor
 			try
 			{
 				// An unknown family name throws ArgumentException; the default font is then kept.
-				using (FontFamily font = new FontFamily(Properties.Settings.Default.fontFamily))
+				using (FontFamily family = new FontFamily(Properties.Settings.Default.fontFamily))
 				{
 					// By name: Mono's Font keeps the family, which is disposed right after.
-					this.Font = new Font(font.Name, this.Font.Size);
+					this.Font = new Font(family.Name, this.Font.Size);
 				}
 			}
 			catch (ArgumentException)
@@ -267,10 +267,10 @@ namespace Taldanor
 			if (e == null)
 				return;
 
-			var data = e.KeyData;
+			var key = e.KeyData;
 			// KeyPreview is enabled, so the form sees the media key before the focused control
 			// does.
-			if (data == Keys.MediaPlayPause)
+			if (key == Keys.MediaPlayPause)
 			{
 				playPauseButton.PerformClick();
 				e.Handled = true;
@@ -295,14 +295,14 @@ namespace Taldanor
 			// position.
 			mediaPlayerControl.CurrentTime = offset;
 
-			string filename = voice.Title;
+			string title = voice.Title;
 			// An empty title falls back to the file name without its extension, e.g.
 			// "C:\rec\talk.wav" shows "talk".
-			if (filename == string.Empty)
+			if (title == string.Empty)
 			{
-				filename = Path.GetFileNameWithoutExtension(voice.Path);
+				title = Path.GetFileNameWithoutExtension(voice.Path);
 			}
-			titleLabel.Text = filename;
+			titleLabel.Text = title;
 			var duration = mediaPlayerControl.TotalTime;
 			timeLabel.SetTotalTime(duration);
 
@@ -389,10 +389,10 @@ namespace Taldanor
 
 		void SearchKeyword(object sender, KeywordEventArgs e)
 		{
-			var search = e.Keyword;
+			var keyword = e.Keyword;
 			var voices = fileControl.GetVoices();
-			searchControl.SearchKeyword(voices, search);
-			sentenceControl.HighlightKeyword(search);
+			searchControl.SearchKeyword(voices, keyword);
+			sentenceControl.HighlightKeyword(keyword);
 		}
 
 		void ApplyPlayerStateToControl(object sender, MediaEventArgs e)
