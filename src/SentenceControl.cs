@@ -36,14 +36,13 @@ namespace Taldanor
 				string[] result = new string[this.chapters.Length];
 				for (int i = 0; i < this.chapters.Length; i++)
 				{
-					List<Word> list = new List<Word>();
-					Word[][] array = this.chapters[i];
-					for (int j = 0; j < array.Length; j++)
+					List<Word> chapterWords = new List<Word>();
+					Word[][] paragraphs = this.chapters[i];
+					for (int j = 0; j < paragraphs.Length; j++)
 					{
-						Word[] collection = array[j];
-						list.AddRange(collection);
+						chapterWords.AddRange(paragraphs[j]);
 					}
-					string[] keyNouns = Sentence.GetKeyNouns(list.ToArray());
+					string[] keyNouns = Sentence.GetKeyNouns(chapterWords.ToArray());
 					// At most the five most frequent nouns form a chapter title; a chapter without
 					// nouns gets an empty string.
 					result[i] = string.Join(",", keyNouns, 0, Math.Min(5, keyNouns.Length));
@@ -77,38 +76,38 @@ namespace Taldanor
 			// Three gap thresholds in ascending order; index 1 starts a paragraph and index 2
 			// starts a chapter.
 			double[] paragraphBoundary = Sentence.GetParagraphBoundary(words);
-			double num = paragraphBoundary[2];
-			double num2 = paragraphBoundary[1];
-			Collection<Collection<Collection<Word>>> collection = new Collection<Collection<Collection<Word>>>();
-			Collection<Collection<Word>> collection2 = null;
-			Collection<Word> collection3 = null;
+			double chapterGap = paragraphBoundary[2];
+			double paragraphGap = paragraphBoundary[1];
+			Collection<Collection<Collection<Word>>> chapterList = new Collection<Collection<Collection<Word>>>();
+			Collection<Collection<Word>> chapter = null;
+			Collection<Word> paragraph = null;
 			// Starting at double.MinValue makes the first gap huge, so the first word always opens
 			// a chapter and a paragraph and the collections below are never null when used.
-			double num3 = double.MinValue;
+			double lastEnd = double.MinValue;
 			foreach (Word word in words)
 			{
-				double num4 = word.Offset - num3;
-				if (num <= num4)
+				double gap = word.Offset - lastEnd;
+				if (chapterGap <= gap)
 				{
-					collection2 = new Collection<Collection<Word>>();
-					collection.Add(collection2);
+					chapter = new Collection<Collection<Word>>();
+					chapterList.Add(chapter);
 				}
 
-				if (num2 <= num4)
+				if (paragraphGap <= gap)
 				{
-					collection3 = new Collection<Word>();
-					collection2.Add(collection3);
+					paragraph = new Collection<Word>();
+					chapter.Add(paragraph);
 				}
-				collection3.Add(word);
-				num3 = word.Offset;
+				paragraph.Add(word);
+				lastEnd = word.Offset;
 				// Postpositions and symbols do not extend the end time, so the gap after them is
 				// measured from their start rather than their end.
 				if (word.Category != Category.Postposition && word.Category != Category.Symbol)
 				{
-					num3 += word.Span;
+					lastEnd += word.Span;
 				}
 			}
-			this.chapters = (from a in collection
+			this.chapters = (from a in chapterList
 							 select (from b in a
 									 select b.ToArray()).ToArray()).ToArray();
 		}
@@ -124,39 +123,38 @@ namespace Taldanor
 		/// </summary>
 		private static double[] GetParagraphBoundary(Word[] words)
 		{
-			double[] array = new double[words.Length];
-			double num = 0.0;
-			for (int i = 0; i < array.Length; i++)
+			double[] gaps = new double[words.Length];
+			double lastEnd = 0.0;
+			for (int i = 0; i < gaps.Length; i++)
 			{
 				// The first gap is measured from time zero, so it equals the first word's offset.
-				array[i] = words[i].Offset - num;
-				num = words[i].Offset;
+				gaps[i] = words[i].Offset - lastEnd;
+				lastEnd = words[i].Offset;
 				if (words[i].Category != Category.Postposition && words[i].Category != Category.Symbol)
 				{
-					num += words[i].Span;
+					lastEnd += words[i].Span;
 				}
 			}
-			double[] array2 = new double[3];
-			KMeans kMeans = new KMeans(array);
+			double[] boundaries = new double[3];
+			KMeans kMeans = new KMeans(gaps);
 			if (kMeans.Classify(3) == null)
 				return new double[] { 0.0, 0.5, 1.0 };
 			for (int j = 0; j < 3; j++)
 			{
 				double[][] clusteredData = kMeans.GetClusteredData(j);
-				double num2 = double.MaxValue;
-				double[][] array3 = clusteredData;
-				for (int k = 0; k < array3.Length; k++)
+				double smallestGap = double.MaxValue;
+				for (int k = 0; k < clusteredData.Length; k++)
 				{
-					double num3 = array3[k][0];
-					if (num3 < num2)
+					double gap = clusteredData[k][0];
+					if (gap < smallestGap)
 					{
-						num2 = num3;
+						smallestGap = gap;
 					}
 				}
-				array2[j] = num2;
+				boundaries[j] = smallestGap;
 			}
-			Array.Sort<double>(array2);
-			return array2;
+			Array.Sort<double>(boundaries);
+			return boundaries;
 		}
 
 		/// <summary>
@@ -187,22 +185,21 @@ namespace Taldanor
 		{
 			if (words == null)
 				return null;
-			List<List<string>> list = new List<List<string>>();
-			Word[] array = words;
-			for (int i = 0; i < array.Length; i++)
+			List<List<string>> nounGroups = new List<List<string>>();
+			for (int i = 0; i < words.Length; i++)
 			{
-				Word word = array[i];
+				Word word = words[i];
 				if (word.Category == Speech.Category.Noun)
 				{
 					string noun = word.Text;
-					List<string> list2 = list.Find((List<string> x) => x[0] == noun);
-					if (list2 != null)
+					List<string> nounGroup = nounGroups.Find((List<string> x) => x[0] == noun);
+					if (nounGroup != null)
 					{
-						list2.Add(noun);
+						nounGroup.Add(noun);
 					}
 					else
 					{
-						list.Add(new List<string>
+						nounGroups.Add(new List<string>
 						{
 							noun
 						});
@@ -210,8 +207,8 @@ namespace Taldanor
 				}
 			}
 			// The comparison returns y.Count - x.Count, so larger groups sort first.
-			list.Sort((List<string> x, List<string> y) => y.Count - x.Count);
-			return (from a in list
+			nounGroups.Sort((List<string> x, List<string> y) => y.Count - x.Count);
+			return (from a in nounGroups
 					select a[0]).ToArray<string>();
 		}
 	}
