@@ -163,18 +163,18 @@ namespace Taldanor
 		/// </summary>
 		public static int[] Find(Word[] words, string keyword)
 		{
-			Collection<int> collection = new Collection<int>();
+			Collection<int> indices = new Collection<int>();
 			if (words != null && keyword != string.Empty)
 			{
 				for (int i = 0; i < words.Length; i++)
 				{
 					if (words[i].Text.Contains(keyword))
 					{
-						collection.Add(i);
+						indices.Add(i);
 					}
 				}
 			}
-			return collection.ToArray();
+			return indices.ToArray();
 		}
 
 		/// <summary>
