@@ -260,8 +260,8 @@ namespace Taldanor
 				base.DocumentCompleted -= handler;
 				if (File.Exists("document.css"))
 				{
-					IHTMLDocument2 hTMLDocument = (IHTMLDocument2)base.Document.DomDocument;
-					IHTMLStyleSheet stylesheet = hTMLDocument.createStyleSheet("", -1);
+					IHTMLDocument2 document = (IHTMLDocument2)base.Document.DomDocument;
+					IHTMLStyleSheet stylesheet = document.createStyleSheet("", -1);
 					using (StreamReader streamReader = new StreamReader("document.css"))
 					{
 						string text = await streamReader.ReadToEndAsync();
@@ -330,8 +330,8 @@ namespace Taldanor
 			stringBuilder.Append("<ol>");
 			for (int i = 0; i < summaries.Length; i++)
 			{
-				string text = offsets[i].ToString("%h\\:mm\\:ss");
-				stringBuilder.AppendFormat("<li><a href=\"#c{0}\"><span class=\"tim\">{1}</span> {2}</a></li>", i, text, summaries[i]);
+				string time = offsets[i].ToString("%h\\:mm\\:ss");
+				stringBuilder.AppendFormat("<li><a href=\"#c{0}\"><span class=\"tim\">{1}</span> {2}</a></li>", i, time, summaries[i]);
 			}
 			stringBuilder.Append("</ol>");
 			stringBuilder.Append("</div>");
@@ -352,12 +352,11 @@ namespace Taldanor
 				Word[][] paragraphs = sentence.GetParagraphs(i);
 				for (int j = 0; j < paragraphs.Length; j++)
 				{
-					Word[] array = paragraphs[j];
+					Word[] paragraph = paragraphs[j];
 					stringBuilder.Append("<p>");
-					Word[] array2 = array;
-					for (int k = 0; k < array2.Length; k++)
+					for (int k = 0; k < paragraph.Length; k++)
 					{
-						Word word = array2[k];
+						Word word = paragraph[k];
 						string fontStyle = SentenceControl.GetFontStyle(word);
 						stringBuilder.AppendFormat("<a{0}>{1}</a>", fontStyle, word);
 					}
@@ -374,48 +373,48 @@ namespace Taldanor
 		/// </summary>
 		private static string GetFontStyle(Word word)
 		{
-			string text = string.Empty;
-			double[] array = new double[]
+			string classes = string.Empty;
+			double[] volumes = new double[]
 			{
 				0.06,
 				0.07,
 				0.08,
 				0.09
 			};
-			string[] array2 = new string[]
+			string[] sizeClasses = new string[]
 			{
 				"s2",
 				"s1",
 				"b1",
 				"b2"
 			};
-			if (word.Volume < array[0])
+			if (word.Volume < volumes[0])
 			{
-				text = array2[0];
+				classes = sizeClasses[0];
 			}
 			else
 			{
-				if (word.Volume < array[1])
+				if (word.Volume < volumes[1])
 				{
-					text = array2[1];
+					classes = sizeClasses[1];
 				}
-				else if (array[3] <= word.Volume)
+				else if (volumes[3] <= word.Volume)
 				{
-					text = array2[3];
+					classes = sizeClasses[3];
 				}
-				else if (array[2] <= word.Volume)
+				else if (volumes[2] <= word.Volume)
 				{
-					text = array2[2];
+					classes = sizeClasses[2];
 				}
 			}
 			if (word.Confidence < -27.5)
 			{
-				text += " u";
+				classes += " u";
 			}
-			string text2 = string.Empty;
-			if (text != string.Empty)
+			string attributes = string.Empty;
+			if (classes != string.Empty)
 			{
-				text2 = string.Format(" class=\"{0}\"", text);
+				attributes = string.Format(" class=\"{0}\"", classes);
 			}
 			// A mean F0 of 0 leaves the text uncolored; other values are mapped over 100 to 300
 			// onto the hot-to-cold scale.
@@ -424,29 +423,29 @@ namespace Taldanor
 				Color hotToColdColor = SentenceControl.GetHotToColdColor(word.F0Mean, 100.0, 300.0);
 				// ToArgb has an 0xFF alpha byte, so the hex string always has 8 digits; dropping
 				// the first two leaves RRGGBB.
-				string text3 = Convert.ToString(hotToColdColor.ToArgb(), 16).Remove(0, 2);
-				text2 += string.Format(" style=\"color:#{0}\"", text3);
+				string rgb = Convert.ToString(hotToColdColor.ToArgb(), 16).Remove(0, 2);
+				attributes += string.Format(" style=\"color:#{0}\"", rgb);
 			}
-			return text2;
+			return attributes;
 		}
 
 		private void AttachEvent()
 		{
-			HtmlElement elementById = base.Document.GetElementById("con");
-			HtmlElementCollection wordAnchors = elementById.GetElementsByTagName("A");
-			foreach (HtmlElement htmlElement in wordAnchors)
+			HtmlElement content = base.Document.GetElementById("con");
+			HtmlElementCollection wordAnchors = content.GetElementsByTagName("A");
+			foreach (HtmlElement wordAnchor in wordAnchors)
 			{
-				htmlElement.Click += delegate (object sender, HtmlElementEventArgs e)
+				wordAnchor.Click += delegate (object sender, HtmlElementEventArgs e)
 				{
 					for (int i = 0; i < wordAnchors.Count; i++)
 					{
 						if (object.Equals(wordAnchors[i], sender))
 						{
 							Word word = this.words[i];
-							TimeSpan sender2 = TimeSpan.FromSeconds(word.Offset);
+							TimeSpan time = TimeSpan.FromSeconds(word.Offset);
 							if (this.Seek != null)
 							{
-								this.Seek(this, new TimeEventArgs(sender2));
+								this.Seek(this, new TimeEventArgs(time));
 							}
 							if (this.WordSelected != null)
 							{
@@ -457,38 +456,38 @@ namespace Taldanor
 					}
 				};
 			}
-			HtmlElement elementById2 = base.Document.GetElementById("toc");
-			HtmlElementCollection htmlElementCollection = elementById2.GetElementsByTagName("A");
-			foreach (HtmlElement htmlElement2 in htmlElementCollection)
+			HtmlElement toc = base.Document.GetElementById("toc");
+			HtmlElementCollection tocAnchors = toc.GetElementsByTagName("A");
+			foreach (HtmlElement tocAnchor in tocAnchors)
 			{
-				htmlElement2.Click += delegate (object sender, HtmlElementEventArgs e)
+				tocAnchor.Click += delegate (object sender, HtmlElementEventArgs e)
 				{
-					string attribute = ((HtmlElement)sender).GetAttribute("href");
-					string value = attribute.Remove(0, attribute.IndexOf('#') + 1);
-					HtmlElement elementById3 = base.Document.GetElementById(value);
+					string href = ((HtmlElement)sender).GetAttribute("href");
+					string headingId = href.Remove(0, href.IndexOf('#') + 1);
+					HtmlElement heading = base.Document.GetElementById(headingId);
 					// The flag makes the next onscroll event skip clearing auto-scroll, so a jump
 					// from the contents list does not count as a user scroll.
 					this.scrolledProgrammatically = true;
-					elementById3.Parent.ScrollTop = elementById3.OffsetRectangle.Y;
+					heading.Parent.ScrollTop = heading.OffsetRectangle.Y;
 					this.autoScrollingEnabled = true;
 					// The sibling after the chapter heading is its first paragraph, so its first
 					// child is the chapter's first word, and playback seeks there.
-					HtmlElement htmlElement4 = elementById3.NextSibling.FirstChild;
+					HtmlElement firstWord = heading.NextSibling.FirstChild;
 					for (int i = 0; i < wordAnchors.Count; i++)
 					{
-						if (object.Equals(wordAnchors[i], htmlElement4))
+						if (object.Equals(wordAnchors[i], firstWord))
 						{
-							TimeSpan sender2 = TimeSpan.FromSeconds(this.words[i].Offset);
+							TimeSpan time = TimeSpan.FromSeconds(this.words[i].Offset);
 							if (this.Seek != null)
 							{
-								this.Seek(this, new TimeEventArgs(sender2));
+								this.Seek(this, new TimeEventArgs(time));
 							}
 							break;
 						}
 					}
 				};
 			}
-			elementById.AttachEventHandler("onscroll", delegate (object a, EventArgs b)
+			content.AttachEventHandler("onscroll", delegate (object a, EventArgs b)
 			{
 				if (this.scrolledProgrammatically)
 				{
@@ -505,29 +504,28 @@ namespace Taldanor
 			{
 				return;
 			}
-			int[] array = Sentence.Find(this.words, keyword);
-			HtmlElementCollection elementsByTagName = base.Document.GetElementById("con").GetElementsByTagName("A");
-			foreach (HtmlElement htmlElement in elementsByTagName)
+			int[] matches = Sentence.Find(this.words, keyword);
+			HtmlElementCollection wordAnchors = base.Document.GetElementById("con").GetElementsByTagName("A");
+			foreach (HtmlElement wordAnchor in wordAnchors)
 			{
-				string attribute = htmlElement.GetAttribute("className");
+				string className = wordAnchor.GetAttribute("className");
 				// Matches are marked with the " mat" class; old marks are removed before the new
 				// keyword is applied.
-				if (attribute.Contains(" mat"))
+				if (className.Contains(" mat"))
 				{
-					htmlElement.SetAttribute("className", attribute.Replace(" mat", ""));
+					wordAnchor.SetAttribute("className", className.Replace(" mat", ""));
 				}
 			}
-			if (array.Length == 0)
+			if (matches.Length == 0)
 			{
 				return;
 			}
-			int[] array2 = array;
-			for (int j = 0; j < array2.Length; j++)
+			for (int j = 0; j < matches.Length; j++)
 			{
-				int index = array2[j];
-				HtmlElement htmlElement2 = elementsByTagName[index];
-				string attribute2 = htmlElement2.GetAttribute("className");
-				htmlElement2.SetAttribute("className", attribute2 + " mat");
+				int index = matches[j];
+				HtmlElement match = wordAnchors[index];
+				string matchClassName = match.GetAttribute("className");
+				match.SetAttribute("className", matchClassName + " mat");
 			}
 		}
 
@@ -537,31 +535,31 @@ namespace Taldanor
 		/// </summary>
 		private int? GetWordIndex(double position)
 		{
-			int num = -1;
+			int index = -1;
 			if (this.words != null)
 			{
-				num = this.words.Length - 1;
-				while (0 <= num)
+				index = this.words.Length - 1;
+				while (0 <= index)
 				{
-					Word word = this.words[num];
+					Word word = this.words[index];
 					if (word.Offset <= position)
 					{
 						if (position <= word.Offset + word.Span)
 						{
-							return new int?(num);
+							return index;
 						}
-						num = -1;
+						index = -1;
 						break;
 					}
 					else
 					{
-						num--;
+						index--;
 					}
 				}
 			}
-			if (num != -1)
+			if (index != -1)
 			{
-				return new int?(num);
+				return index;
 			}
 			return null;
 		}
@@ -587,39 +585,37 @@ namespace Taldanor
 				return;
 			}
 			int? wordIndex = this.GetWordIndex(position.TotalSeconds);
-			int? num = wordIndex;
-			int? num2 = this.highlightedWord;
 			// Does nothing when the index has not changed, including staying null, so DOM updates
 			// happen only on word transitions.
-			if (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue)
+			if (wordIndex.GetValueOrDefault() == this.highlightedWord.GetValueOrDefault() && wordIndex.HasValue == this.highlightedWord.HasValue)
 			{
 				return;
 			}
-			HtmlElement elementById = base.Document.GetElementById("con");
-			if (elementById == null)
+			HtmlElement content = base.Document.GetElementById("con");
+			if (content == null)
 			{
 				return;
 			}
-			HtmlElementCollection elementsByTagName = elementById.GetElementsByTagName("A");
+			HtmlElementCollection wordAnchors = content.GetElementsByTagName("A");
 			if (wordIndex.HasValue)
 			{
-				HtmlElement htmlElement = elementsByTagName[wordIndex.Value];
-				string attribute = htmlElement.GetAttribute("className");
-				htmlElement.SetAttribute("className", attribute + " act");
+				HtmlElement wordAnchor = wordAnchors[wordIndex.Value];
+				string className = wordAnchor.GetAttribute("className");
+				wordAnchor.SetAttribute("className", className + " act");
 				if (this.autoScrollingEnabled)
 				{
-					HtmlElement offsetParent = htmlElement.OffsetParent;
+					HtmlElement offsetParent = wordAnchor.OffsetParent;
 					this.scrolledProgrammatically = true;
 					// Scrolls the container so the word's paragraph sits a quarter of the view
 					// height below its top.
-					offsetParent.ScrollTop = htmlElement.Parent.OffsetRectangle.Top - (int)((double)offsetParent.OffsetRectangle.Height * 0.25);
+					offsetParent.ScrollTop = wordAnchor.Parent.OffsetRectangle.Top - (int)(offsetParent.OffsetRectangle.Height * 0.25);
 				}
 			}
 			if (this.highlightedWord.HasValue)
 			{
-				HtmlElement htmlElement2 = elementsByTagName[this.highlightedWord.Value];
-				string attribute2 = htmlElement2.GetAttribute("className");
-				htmlElement2.SetAttribute("className", attribute2.Replace(" act", ""));
+				HtmlElement previousAnchor = wordAnchors[this.highlightedWord.Value];
+				string previousClassName = previousAnchor.GetAttribute("className");
+				previousAnchor.SetAttribute("className", previousClassName.Replace(" act", ""));
 			}
 			this.highlightedWord = wordIndex;
 		}
@@ -638,37 +634,37 @@ namespace Taldanor
 			{
 				v = vmax;
 			}
-			double num = vmax - vmin;
-			double num2 = 0.0;
-			double num3 = 0.0;
-			double num4 = 0.0;
-			if (v < vmin + 0.25 * num)
+			double range = vmax - vmin;
+			double red = 0.0;
+			double green = 0.0;
+			double blue = 0.0;
+			if (v < vmin + 0.25 * range)
 			{
-				num3 = 4.0 * (v - vmin) / num;
-				num4 = 1.0;
+				green = 4.0 * (v - vmin) / range;
+				blue = 1.0;
 			}
 			else
 			{
-				if (v < vmin + 0.5 * num)
+				if (v < vmin + 0.5 * range)
 				{
-					num3 = 1.0;
-					num4 = 1.0 + 4.0 * (vmin + 0.25 * num - v) / num;
+					green = 1.0;
+					blue = 1.0 + 4.0 * (vmin + 0.25 * range - v) / range;
 				}
 				else
 				{
-					if (v < vmin + 0.75 * num)
+					if (v < vmin + 0.75 * range)
 					{
-						num2 = 4.0 * (v - vmin - 0.5 * num) / num;
-						num3 = 1.0;
+						red = 4.0 * (v - vmin - 0.5 * range) / range;
+						green = 1.0;
 					}
 					else
 					{
-						num2 = 1.0;
-						num3 = 1.0 + 4.0 * (vmin + 0.75 * num - v) / num;
+						red = 1.0;
+						green = 1.0 + 4.0 * (vmin + 0.75 * range - v) / range;
 					}
 				}
 			}
-			return Color.FromArgb((int)(num2 * 255.0), (int)(num3 * 255.0), (int)(num4 * 255.0));
+			return Color.FromArgb((int)(red * 255.0), (int)(green * 255.0), (int)(blue * 255.0));
 		}
 	}
 }
