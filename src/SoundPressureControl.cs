@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace Taldanor
@@ -24,30 +23,29 @@ namespace Taldanor
 			if (voice != null)
 			{
 				float[] waveform = await voice.GetWaveform();
-				float[] array = waveform;
 				// The frame count comes from totalTime, not the sample count; samples per frame is
 				// the floored ratio, so trailing samples are dropped.
-				this.soundPressure = new float[(int)(totalTime.TotalSeconds / 0.01)];
-				double num = (double)array.Length / (double)this.soundPressure.Length;
-				float num2 = 0f;
+				this.soundPressure = new float[(int)(totalTime.TotalSeconds / SecPerSample)];
+				double samplesPerFrame = (double)waveform.Length / this.soundPressure.Length;
+				float maxPressure = 0f;
 				for (int i = 0; i < this.soundPressure.Length; i++)
 				{
-					int num3 = (int)((double)i * num);
-					float num4 = 0f;
-					int num5;
-					for (num5 = 0; num5 < (int)num; num5++)
+					int start = (int)(i * samplesPerFrame);
+					float sumOfSquares = 0f;
+					int j;
+					for (j = 0; j < (int)samplesPerFrame; j++)
 					{
-						num4 += array[num3 + num5] * array[num3 + num5];
+						sumOfSquares += waveform[start + j] * waveform[start + j];
 					}
-					float num6 = (float)Math.Sqrt((double)(num4 / (float)num5));
-					this.soundPressure[i] = num6;
-					if (num2 < num6)
+					float pressure = (float)Math.Sqrt(sumOfSquares / j);
+					this.soundPressure[i] = pressure;
+					if (maxPressure < pressure)
 					{
-						num2 = num6;
+						maxPressure = pressure;
 					}
 				}
 				// If every frame is silent, the maximum is 0 and the gain stays 0.
-				this.gain = num2 > 0f ? 1f / num2 : 0f;
+				this.gain = maxPressure > 0f ? 1f / maxPressure : 0f;
 			}
 			this.SetTotalTime(totalTime);
 		}
@@ -58,16 +56,16 @@ namespace Taldanor
 			{
 				return null;
 			}
-			float num = (float)this.soundPressure.Length / (float)size.Width;
-			float num2 = (float)size.Height * this.gain;
+			float rate = (float)this.soundPressure.Length / size.Width;
+			float amplitude = size.Height * this.gain;
 			Bitmap bitmap = new Bitmap(size.Width, size.Height);
 			using (Graphics graphics = Graphics.FromImage(bitmap))
 			using (Pen pen = new Pen(this.ForeColor))
 			{
 				for (int i = 0; i < size.Width; i++)
 				{
-					float num3 = this.soundPressure[(int)((double)i * (double)num)] * num2;
-					graphics.DrawLine(pen, (float)i, 0f, (float)i, num3);
+					float y = this.soundPressure[(int)((double)i * rate)] * amplitude;
+					graphics.DrawLine(pen, (float)i, 0f, (float)i, y);
 				}
 			}
 			// Lines are drawn downward from the top, so flipping vertically makes the bars rise
@@ -82,27 +80,27 @@ namespace Taldanor
 			{
 				return null;
 			}
-			int num = this.soundPressure.Length;
-			double num2 = this.detailSec / 0.01;
-			double num3 = (double)this.currentTime.Ticks / (double)this.totalTime.Ticks;
+			int count = this.soundPressure.Length;
+			double detailWidth = this.detailSec / SecPerSample;
+			double currentPosition = (double)this.currentTime.Ticks / this.totalTime.Ticks;
 			// First frame of the detail window, placed so the current time sits in the middle of
 			// the window; indices outside the data draw nothing.
-			int num4 = (int)((double)num * num3 - num2 / 2.0);
-			float num5 = (float)num2 / (float)size.Width;
-			float num6 = (float)size.Height * this.gain;
+			int left = (int)(count * currentPosition - detailWidth / 2.0);
+			float rate = (float)detailWidth / size.Width;
+			float amplitude = size.Height * this.gain;
 			Bitmap bitmap = new Bitmap(size.Width, size.Height);
 			using (Graphics graphics = Graphics.FromImage(bitmap))
 			using (Pen pen = new Pen(this.ForeColor))
 			{
 				for (int i = 0; i < size.Width; i++)
 				{
-					float num7 = 0f;
-					int num8 = num4 + (int)((double)i * (double)num5);
-					if (0 <= num8 && num8 < num)
+					float y = 0f;
+					int index = left + (int)((double)i * rate);
+					if (0 <= index && index < count)
 					{
-						num7 = this.soundPressure[num8] * num6;
+						y = this.soundPressure[index] * amplitude;
 					}
-					graphics.DrawLine(pen, (float)i, 0f, (float)i, num7);
+					graphics.DrawLine(pen, (float)i, 0f, (float)i, y);
 				}
 			}
 			bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
