@@ -66,11 +66,11 @@ namespace Taldanor {
 							using (var reader = new MediaReader(path, format)) {
 								reader.ReadSamples(out data);
 							}
-							var array = new float[data.Length];
+							var samples = new float[data.Length];
 							for (int i = 0; i < data.Length; ++i) {
 								// 8-bit PCM is unsigned with silence at 128, so 0 maps to -1.0 and
 								// 255 to about 0.992.
-								array[i] = (data[i] - 128.0f) / 128.0f;
+								samples[i] = (data[i] - 128.0f) / 128.0f;
 							}
 							// CreateDirectory does nothing if the cache folder already exists.
 							Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cachePath));
@@ -78,7 +78,7 @@ namespace Taldanor {
 								writer.WriteSamples(data);
 							}
 
-							return waveform = array;
+							return waveform = samples;
 						}
 					}
 				}
@@ -105,24 +105,24 @@ namespace Taldanor {
 					return null;
 				// Each frame advances 64 samples (256 minus 192 overlap), so about four frames fit
 				// per 256 samples; e.g. 120,000 samples give 468 * 4 = 1872 rows.
-				var divide = waveform.Length / 256;
+				var blockCount = waveform.Length / 256;
 				// Only the first half of the 256 bins is kept; the upper half mirrors it for real
 				// input.
-				var length = 128;
-				var array = new float[divide * 4, length];
-				var array2 = new NAudio.Dsp.Complex[256];
+				var binCount = 128;
+				var levels = new float[blockCount * 4, binCount];
+				var frame = new NAudio.Dsp.Complex[256];
 				for (int i = 0, j = 0, k = 0; i < waveform.Length; ++i, ++j) {
 					if (256 <= j) {
 						// 256 = 2^8, so the FFT is given m = 8.
 						var log2m = (int)Math.Log(256, 2);
-						NAudio.Dsp.FastFourierTransform.FFT(true, log2m, array2);
-						for (int ff = 0; ff < length; ff++) {
-							var amplitude = Math.Sqrt(array2[ff].X * array2[ff].X + array2[ff].Y * array2[ff].Y);
+						NAudio.Dsp.FastFourierTransform.FFT(true, log2m, frame);
+						for (int bin = 0; bin < binCount; bin++) {
+							var amplitude = Math.Sqrt(frame[bin].X * frame[bin].X + frame[bin].Y * frame[bin].Y);
 							var db = 20.0 * Math.Log10(amplitude);
 							// Levels at or below -60 dB clamp to 0 after the inversion below; 0 dB
 							// maps to 1.
-							var db2 = db < -60 ? 1 : db / -60;
-							array[k, ff] = 1.0f - (float)db2;
+							var scaled = db < -60 ? 1 : db / -60;
+							levels[k, bin] = 1.0f - (float)scaled;
 						}
 						j = 0;
 						k++;
@@ -130,10 +130,10 @@ namespace Taldanor {
 						// samples later.
 						i -= 192; // 75% overlap
 					}
-					array2[j].X = (float)(waveform[i] * NAudio.Dsp.FastFourierTransform.HammingWindow(j, 256));
-					array2[j].Y = 0;
+					frame[j].X = (float)(waveform[i] * NAudio.Dsp.FastFourierTransform.HammingWindow(j, 256));
+					frame[j].Y = 0;
 				}
-				return spectrum = array;
+				return spectrum = levels;
 			});
 		}
 
