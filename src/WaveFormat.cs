@@ -67,14 +67,14 @@ namespace Taldanor {
 		/// <summary>
 		/// Compares field values; neither operand may be null, since the fields are read directly.
 		/// </summary>
-		public static bool operator ==(WaveFormat o1, WaveFormat o2)
+		public static bool operator ==(WaveFormat left, WaveFormat right)
 		{
-			return o1.channels == o2.channels && o1.sampleRate == o2.sampleRate && o1.bitsPerSample == o2.bitsPerSample;
+			return left.channels == right.channels && left.sampleRate == right.sampleRate && left.bitsPerSample == right.bitsPerSample;
 		}
 
-		public static bool operator !=(WaveFormat o1, WaveFormat o2)
+		public static bool operator !=(WaveFormat left, WaveFormat right)
 		{
-			return !(o1 == o2);
+			return !(left == right);
 		}
 
 		public override bool Equals(object obj)
