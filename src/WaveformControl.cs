@@ -43,8 +43,8 @@ namespace Taldanor {
 				return null;
 			var waveformSamplesCount = waveform.Length;
 			// Seconds per sample, used to turn detailSec into a sample count.
-			var final = totalTime.TotalSeconds / waveformSamplesCount;
-			var detailWidth = detailSec / final;
+			var secPerSample = totalTime.TotalSeconds / waveformSamplesCount;
+			var detailWidth = detailSec / secPerSample;
 			var currentPosition = (double)currentTime.Ticks / totalTime.Ticks;
 			// Centres the window on the current position; indices outside the waveform are drawn
 			// as silence.
