@@ -159,10 +159,10 @@ namespace Taldanor
                 {
                     // 現在の位置を描く.
                     double rate = (double)this.currentTime.Ticks / this.totalTime.Ticks;
-                    Size size2 = new Size((int)(size.Width * rate), size.Height);
+                    Size playedSize = new Size((int)(size.Width * rate), size.Height);
                     using (Brush gray = new SolidBrush(Color.FromArgb(128, SystemColors.Highlight)))
                     {
-                        g.FillRectangle(gray, new Rectangle(Point.Empty, size2));
+                        g.FillRectangle(gray, new Rectangle(Point.Empty, playedSize));
                     }
                 }
             }
