@@ -227,11 +227,11 @@ namespace Taldanor
                 return new double[0];
             }
 
-            short[] samples2 = new short[end - start];
-            Array.Copy(samples, start, samples2, 0, end - start);
+            short[] periodSamples = new short[end - start];
+            Array.Copy(samples, start, periodSamples, 0, end - start);
 
             double[] result;
-            using (Speech.Analysis analysis = new Speech.Analysis(samples2, sampleRate))
+            using (Speech.Analysis analysis = new Speech.Analysis(periodSamples, sampleRate))
             {
                 result = analysis.F0();
             }
