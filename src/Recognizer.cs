@@ -130,7 +130,7 @@ namespace Taldanor
                 }
             };
 
-            System.Collections.ObjectModel.Collection<Speech.Word> result = new System.Collections.ObjectModel.Collection<Speech.Word>();
+            Collection<Speech.Word> result = new Collection<Speech.Word>();
             EventHandler<Speech.WordEventArgs> pass2Handler = (sender, e) =>
             {
                 foreach (Speech.Word word in e.Words)
