@@ -654,11 +654,11 @@ namespace Taldanor
             object objSessionRateCtrl = null;
             object objVideoDisplayCtrl = null;
 
-            int i;
-            HResult hr = mediaEvent.GetUINT32(MFAttributesClsid.MF_EVENT_TOPOLOGY_STATUS, out i);
+            int status;
+            HResult hr = mediaEvent.GetUINT32(MFAttributesClsid.MF_EVENT_TOPOLOGY_STATUS, out status);
             // The clock, rate control and display control are only available once the topology
             // reports Ready.
-            if (COMBase.Succeeded(hr) && ((MFTopoStatus)i == MFTopoStatus.Ready)) {
+            if (COMBase.Succeeded(hr) && ((MFTopoStatus)status == MFTopoStatus.Ready)) {
                 COMBase.SafeRelease(this.clock);
                 this.clock = null;
 
