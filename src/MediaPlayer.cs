@@ -691,9 +691,9 @@ namespace Taldanor
 
                             // Checks that rate 0 is supported before using rate control; the
                             // returned closest rate is not used.
-                            float			fMaxRate = 0;
-                            MfFloat			maxRate = new MfFloat();
-                            hr = rateSupport.IsRateSupported(false, fMaxRate, maxRate);
+                            float			fRate = 0;
+                            MfFloat			nearestRate = new MfFloat();
+                            hr = rateSupport.IsRateSupported(false, fRate, nearestRate);
 
                             if (!COMBase.Failed(hr)) {
                                 hr = MFExtern.MFGetService(
