@@ -38,13 +38,13 @@ namespace Taldanor {
 				return;
 			if (index == string.Empty)
 				return;
-			string[] s1 = width.Split(new char[] { ',' });
-			string[] s2 = index.Split(new char[] { ',' });
+			string[] widths = width.Split(new char[] { ',' });
+			string[] indices = index.Split(new char[] { ',' });
 			var count = Columns.Count;
 			SuspendLayout();
 			for (int i = 0; i < count; ++i) {
-				Columns[i].Width = int.Parse(s1[i]);
-				Columns[i].DisplayIndex = int.Parse(s2[i]);
+				Columns[i].Width = int.Parse(widths[i]);
+				Columns[i].DisplayIndex = int.Parse(indices[i]);
 			}
 			ResumeLayout(false);
 		}
@@ -52,14 +52,14 @@ namespace Taldanor {
 		public void GetColumn(out string width, out string index)
 		{
 			var count = Columns.Count;
-			var xs1 = new string[count];
-			var xs2 = new string[count];
+			var widths = new string[count];
+			var indices = new string[count];
 			for (int i = 0; i < count; ++i) {
-				xs1[i] = Columns[i].Width.ToString();
-				xs2[i] = Columns[i].DisplayIndex.ToString();
+				widths[i] = Columns[i].Width.ToString();
+				indices[i] = Columns[i].DisplayIndex.ToString();
 			}
-			width = String.Join(",", xs1);
-			index = String.Join(",", xs2);
+			width = String.Join(",", widths);
+			index = String.Join(",", indices);
 		}
 
 		public Voice[] GetVoices()
@@ -124,12 +124,12 @@ namespace Taldanor {
 		public static Word[] LoadWords(string path)
 		{
 			return File.ReadAllLines(path, Encoding.UTF8).Select(line => {
-				var s = line.Split('\t');
-				var word = new Word(s[2], double.Parse(s[0], CultureInfo.InvariantCulture), double.Parse(s[1], CultureInfo.InvariantCulture),
-					(Category)Enum.Parse(typeof(Category), s[3]), double.Parse(s[4], CultureInfo.InvariantCulture));
-				word.Volume = double.Parse(s[5], CultureInfo.InvariantCulture);
-				word.F0Mean = int.Parse(s[6], CultureInfo.InvariantCulture);
-				word.F0Skew = double.Parse(s[7], CultureInfo.InvariantCulture);
+				var fields = line.Split('\t');
+				var word = new Word(fields[2], double.Parse(fields[0], CultureInfo.InvariantCulture), double.Parse(fields[1], CultureInfo.InvariantCulture),
+					(Category)Enum.Parse(typeof(Category), fields[3]), double.Parse(fields[4], CultureInfo.InvariantCulture));
+				word.Volume = double.Parse(fields[5], CultureInfo.InvariantCulture);
+				word.F0Mean = int.Parse(fields[6], CultureInfo.InvariantCulture);
+				word.F0Skew = double.Parse(fields[7], CultureInfo.InvariantCulture);
 				return word;
 			}).ToArray();
 		}
