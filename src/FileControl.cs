@@ -32,10 +32,10 @@ namespace Taldanor {
 		public FileControl()
 		{
 			InitializeComponent();
-			var coll = listView.Columns;
-			coll.Add("Title", 160).Tag = ListViewItemComparer.DataType.String;
-			coll.Add("Duration", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.TimeSpan;
-			coll.Add("Progress", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.Percent;
+			var columns = listView.Columns;
+			columns.Add("Title", 160).Tag = ListViewItemComparer.DataType.String;
+			columns.Add("Duration", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.TimeSpan;
+			columns.Add("Progress", 60, HorizontalAlignment.Right).Tag = ListViewItemComparer.DataType.Percent;
 			RestoreList();
 		}
 
@@ -88,10 +88,10 @@ namespace Taldanor {
 			if (list == null)
 				return;
 			foreach (var line in list.Cast<string>().ToArray()) {
-				var s = line.Split('\t');
+				var fields = line.Split('\t');
 				Voice voice;
 				try {
-					voice = await Voice.Create(s[0], s[1], TimeSpan.FromTicks(long.Parse(s[2])), new DateTime(long.Parse(s[3])), s[4]);
+					voice = await Voice.Create(fields[0], fields[1], TimeSpan.FromTicks(long.Parse(fields[2])), new DateTime(long.Parse(fields[3])), fields[4]);
 				} catch (FileNotFoundException) {
 					continue;
 				}
