@@ -232,10 +232,10 @@ namespace Mono.WebKit
 			return this.attributes.Find(a => string.Equals(a[0], name, StringComparison.OrdinalIgnoreCase));
 		}
 
-		public IElementCollection GetElementsByTagName(string id)
+		public IElementCollection GetElementsByTagName(string name)
 		{
 			List<Element> list = new List<Element>();
-			this.Collect(e => string.Equals(e.tag, id, StringComparison.OrdinalIgnoreCase), list);
+			this.Collect(e => string.Equals(e.tag, name, StringComparison.OrdinalIgnoreCase), list);
 			return new ElementList(list);
 		}
 
@@ -527,10 +527,10 @@ namespace Mono.WebKit
 			return list.Count == 0 ? null : list[0];
 		}
 
-		public IElementCollection GetElementsByTagName(string id)
+		public IElementCollection GetElementsByTagName(string name)
 		{
 			List<Element> list = new List<Element>();
-			this.Collect(e => string.Equals(e.tag, id, StringComparison.OrdinalIgnoreCase), list);
+			this.Collect(e => string.Equals(e.tag, name, StringComparison.OrdinalIgnoreCase), list);
 			return new ElementList(list);
 		}
 
