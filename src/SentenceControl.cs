@@ -310,8 +310,8 @@ namespace Taldanor
 			{
 				Bitmap throbber = Properties.Resources.throbber;
 				ImageConverter imageConverter = new ImageConverter();
-				string text = Convert.ToBase64String((byte[])imageConverter.ConvertTo(throbber, typeof(byte[])));
-				body.InnerHtml = string.Format("<p><img src=\"data:image/gif;base64,{0}\" />Under processing. Please wait.</p>", text);
+				string base64 = Convert.ToBase64String((byte[])imageConverter.ConvertTo(throbber, typeof(byte[])));
+				body.InnerHtml = string.Format("<p><img src=\"data:image/gif;base64,{0}\" />Under processing. Please wait.</p>", base64);
 				return;
 			}
 			Sentence sentence = new Sentence(this.words);
