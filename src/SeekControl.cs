@@ -312,11 +312,9 @@ namespace Taldanor
             }
             else
             {
-                // Ticks per second.
-                const double n = 10 * 1000 * 1000;
                 // In detail mode the control spans detailSec seconds centred on the current time;
                 // with 10 s, the left edge is 5 s before it and the right edge 5 s after.
-                long ticks = (long)(this.detailSec * (point - 0.5) * n); // Ticks offset
+                long ticks = (long)(this.detailSec * (point - 0.5) * TimeSpan.TicksPerSecond); // Ticks offset
                 result = TimeSpan.FromTicks(this.currentTime.Ticks + ticks);
             }
 
